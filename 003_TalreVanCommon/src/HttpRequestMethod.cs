@@ -1,0 +1,10 @@
+namespace TalreVan.Common
+{
+    public enum HttpRequestMethod
+    {
+        Get,
+        Post,
+        Put,
+        Delete
+    }
+}

@@ -1,0 +1,9 @@
+namespace Enterprise.RemoteDesktopServices
+{
+    public interface IEnterpriseChannel
+    {
+        bool Send(byte[] data);
+
+        bool IsConnected { get; }
+    }
+}

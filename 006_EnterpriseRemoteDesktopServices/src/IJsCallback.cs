@@ -1,0 +1,3 @@
+namespace Enterprise.RemoteDesktopServices {
+    public delegate void SystemToSystemTrustMessageLauncher(string postUrl);
+}

@@ -1,0 +1,11 @@
+namespace Enterprise.RemoteDesktopServices.MessageElements
+{
+    public enum ListDirectoryError
+    {
+        None,
+        DirectoryNotFound,
+        UnauthorisedAccess,
+        UnkownIOException,
+        Timeout
+    }
+}

@@ -1,0 +1,10 @@
+namespace Enterprise.RemoteDesktopServices.MessageElements
+{
+    public enum SaveFileErrorCode
+    {
+        NoError,
+        FileMatchingIdNotFound,
+        CorruptedData,
+        Unknown,
+    }
+}

@@ -1,0 +1,9 @@
+namespace Enterprise.RemoteDesktopServices.MessageElements
+{
+    public enum SaveLargeFileMessageCommand
+    {
+        Begin,
+        Data,
+        End,
+    }
+}

@@ -1,0 +1,8 @@
+namespace Enterprise.RemoteDesktopServices.MessageElements
+{
+    public enum SearchMode
+    {
+        Files,
+        Directories
+    }
+}

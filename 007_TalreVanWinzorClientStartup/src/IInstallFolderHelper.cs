@@ -1,0 +1,9 @@
+namespace TalreVan.WinzorClientStartup
+{
+    public interface IInstallFolderHelper
+    {
+        public string GetLocalFolder(string folderName);
+
+        public string GetStartupFolder();
+    }
+}

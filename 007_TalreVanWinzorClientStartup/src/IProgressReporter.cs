@@ -1,0 +1,7 @@
+namespace TalreVan.WinzorClientStartup
+{
+    public interface IProgressReporter
+    {
+        public void ReportProgress(string message);
+    }
+}

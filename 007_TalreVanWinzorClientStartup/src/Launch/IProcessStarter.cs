@@ -1,0 +1,9 @@
+using System.Diagnostics;
+
+namespace TalreVan.WinzorClientStartup.Launch
+{
+    public interface IProcessStarter
+    {
+        Process Start(ProcessStartInfo processStartInfo);
+    }
+}

@@ -1,0 +1,42 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using CargoWise.Common;
+
+namespace Enterprise.RemoteDesktopServices.Client
+{
+    internal class WebUrlHandler : IMessageHandler
+    {
+        public void Handle(IEnterpriseChannel channel, Stream messageData)
+        {
+            string url = new StreamReader(messageData, Encoding.UTF8).ReadToEnd();
+
+            this.Handle(url);
+        }
+
+        internal void Handle(string url)
+        {
+            try
+            {
+                Process.Start(new ProcessStartInfo(url) {UseShellExecute = true});
+            }
+            catch (System.ComponentModel.Win32Exception exc) when (exc.NativeErrorCode == 1260)
+            {
+                UserNotification.ShowError("The browsers are blocked by group policy. Please contact your system administrator.");
+            }
+            catch (Exception exc) when (!exc.IsCriticalException())
+            {
+                try
+                {
+                    Process.Start("iexplore.exe", url);
+                }
+                catch (Exception exc2) when (!exc2.IsCriticalException())
+                {
+                    UserNotification.ShowError("The web page could not be opened.\r\n" +
+                                               "Please verify that you have a web browser installed and your internet connection is working.");
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace JALMERIX.OpenIDConnect.Login
+{
+    public interface INetworkHelper
+    {
+        int GetAvailablePort();
+    }
+}

@@ -1,0 +1,4 @@
+namespace JALMERIX.OpenIDConnect.Login
+{
+    public delegate void OIDCWebLauncher(string startURL);
+}

@@ -1,0 +1,168 @@
+using System;
+using System.DirectoryServices;
+using System.DirectoryServices.AccountManagement;
+using System.Linq;
+using System.Threading.Tasks;
+using TorlaToCommon.Exceptions;
+
+// ReSharper disable InconsistentNaming
+namespace TorlaToCommon
+{
+    public class ActiveDirectoryAdapter : IActiveDirectoryAdapter
+    {
+        private readonly ISamAccountNameFinder samAccountNameFinder;
+
+        public ActiveDirectoryAdapter()
+        {
+            samAccountNameFinder = new SamAccountNameFinder(this);
+        }
+
+        private static UserPrincipal RepeatedlyAccessUserPrincipal(string principalName, PrincipalContext pc)
+        {
+            var maximumWaitDuration = TimeSpan.FromMinutes(1);
+            var sleepDuration = TimeSpan.FromMilliseconds(250);
+            var attempts = Convert.ToInt32(Math.Ceiling(maximumWaitDuration.TotalMilliseconds/sleepDuration.TotalMilliseconds));
+
+            for (var attempt = 0; attempt < attempts; attempt++)
+            {
+                var user = UserPrincipal.FindByIdentity(pc, IdentityType.UserPrincipalName, principalName);
+                if (user != null)
+                {
+                    return user;
+                }
+
+                Task.Delay(sleepDuration).GetAwaiter().GetResult();
+            }
+            throw new InaccessibleUserPrincipalNameException(principalName);
+        }
+
+
+
+        public bool UserExists(string principalName, string domain, string userName, string password)
+        {
+            using (var pc = new PrincipalContext(ContextType.Domain, domain, userName, password))
+            {
+                return UserPrincipal.FindByIdentity(pc, IdentityType.UserPrincipalName, principalName) != null;
+            }
+        }
+
+        public void CreateUser(string principalName, string principalPassword, string ouLdapPath, string domain, string userName, string password)
+        {
+            
+            var userNameTemp = principalName?.Remove(principalName.IndexOf('@'));
+            if (userNameTemp == null)
+            {
+                throw new ArgumentNullException(nameof(principalName));
+            }
+            var userName1 = userNameTemp;
+            using (var pc = new PrincipalContext(ContextType.Domain, domain, userName, password))
+            {
+                using (var ouAd = new DirectoryEntry("LDAP://" + ouLdapPath))
+                {
+                    using (var newUser = ouAd.Children.Add("CN=" + userName1, "user"))
+                    {
+                        newUser.Properties["sAMAccountName"].Value = samAccountNameFinder.FindSamAccountName(userName1, domain, userName, password);
+                        newUser.Properties["displayName"].Value = userName1;
+                        newUser.Properties["UserPrincipalName"].Value = principalName;
+                        try
+                        {
+                            newUser.CommitChanges();
+                        }
+                        catch (DirectoryServicesCOMException ex) when (ex.ExtendedError == 1316)
+                        {
+                            throw new UserAlreadyExistsException(principalName, domain, ex);
+                        }
+
+                        var theUser = RepeatedlyAccessUserPrincipal(principalName, pc);
+                        theUser.GivenName = userName1;
+                        theUser.Enabled = true;
+                        theUser.PasswordNeverExpires = true;
+                        theUser.UserCannotChangePassword = true;
+                        theUser.Save();
+
+                        newUser.Invoke("SetPassword", new object[] { principalPassword });
+                        newUser.CommitChanges();
+                    }
+                }
+            }
+        }
+
+        public void DeleteUser(string principalName, string domain, string userName, string password)
+        {
+            using (var pc = new PrincipalContext(ContextType.Domain, domain, userName, password))
+            {
+                var user = UserPrincipal.FindByIdentity(pc, IdentityType.UserPrincipalName, principalName);
+                user?.Delete();
+            }
+        }
+
+        public void UpdateUserPassword(string principalName, string principalPassword, string domain, string userName, string password)
+        {
+            using (var pc = new PrincipalContext(ContextType.Domain, domain, userName, password))
+            {
+                var user = UserPrincipal.FindByIdentity(pc, IdentityType.UserPrincipalName, principalName);
+                if (user == null)
+                {
+                    throw new UserPrincipalNotFoundException(principalName, domain);
+                }
+
+                user.SetPassword(principalPassword);
+                user.Save();
+            }
+        }
+
+        public bool ValidateUserPassword(string principalName, string principalPassword, string domain, string userName, string password)
+        {
+            using (var principalContext = new PrincipalContext(ContextType.Domain, domain, userName, password))
+            {
+                return principalContext.ValidateCredentials(principalName, principalPassword);
+            }
+        }
+
+        public void AddUserToGroup(string principalName, string groupName, string domain, string userName = null, string password = null)
+        {
+            using (var prcontext = new PrincipalContext(ContextType.Domain, domain, userName, password))
+            {
+                var user = UserPrincipal.FindByIdentity(prcontext, IdentityType.UserPrincipalName, principalName);
+                if (user == null)
+                {
+                    throw new UserPrincipalNotFoundException(principalName, domain);
+                }
+
+                using (var group = GroupPrincipal.FindByIdentity(prcontext, IdentityType.SamAccountName, groupName))
+                {
+                    if (group == null)
+                    {
+                        throw new GroupPrincipalNotFoundException(groupName, domain);
+                    }
+
+                    group.Members.Add(user);
+                    group.Save();
+                }
+            }
+        }
+
+        public bool UserIsInGroup(string principalName, string groupName, string domain, string userName = null, string password = null)
+        {
+
+            using (var prcontext = new PrincipalContext(ContextType.Domain, domain, userName, password))
+            {
+                var user = UserPrincipal.FindByIdentity(prcontext, IdentityType.UserPrincipalName, principalName);
+                if (user == null)
+                {
+                    throw new UserPrincipalNotFoundException(principalName, domain);
+                }
+
+                using (var group = GroupPrincipal.FindByIdentity(prcontext, IdentityType.SamAccountName, groupName))
+                {
+                    if (group == null)
+                    {
+                        throw new GroupPrincipalNotFoundException(groupName, domain);
+                    }
+
+                    return group.Members.Contains(user);
+                }
+            }
+        }
+    }
+}
