@@ -10,3 +10,16 @@ namespace TalreVan.Common
         public T Detail { get; }
     }
 }
+
+namespace TalreVan.Common
+{
+    public class WebFaultException : System.Exception
+    {
+        public WebFaultException(System.Net.HttpStatusCode statusCode) : base(statusCode.ToString())
+        {
+            StatusCode = statusCode;
+        }
+
+        public System.Net.HttpStatusCode StatusCode { get; }
+    }
+}

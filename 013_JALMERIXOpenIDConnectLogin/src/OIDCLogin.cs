@@ -32,8 +32,8 @@ public sealed class OIDCLogin
     {
         this.redirectUri = redirectURI;
         this.tokenPath = ValidateTheRefreshTokenPath(refreshTokenSubPath);
-        this.logger = logger;
-        this.webLauncher = webLauncher;
+        this.logger = logger ?? new NullLogger();
+        this.webLauncher = webLauncher ?? (startUrl => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(startUrl) { UseShellExecute = true }));
         this.oidcClientOptionsFactory = oidcClientOptionsFactory ?? ((serverType, requestMessage) => GetOidcClientOptions(serverType, requestMessage, redirectURI));
         this.loginAdditionalParameters = loginAdditionalParameters ?? ((_, _) => new Parameters());
     }
@@ -89,7 +89,7 @@ public sealed class OIDCLogin
             var serializer = new XmlSerializer(typeof(OIDCLoginRequestMessage));
             var stream = new MemoryStream();
             serializer.Serialize(stream, loginRequestMessage);
-            return "Login Request received. Request Message: " + System.Text.Encoding.UTF8.GetString(stream.GetBuffer());
+            return "Login Request received. Request Message: " + System.Text.Encoding.UTF8.GetString(stream.ToArray());
         });
 
 
@@ -103,11 +103,14 @@ public sealed class OIDCLogin
                 var refreshToken = System.Text.Encoding.Unicode.GetString(CryptProtectFile.DecryptAndRetrieveData(tokenPath));
                 logger.Log("Retrieved refresh token from cache");
 
-                var refreshResult = await oidcClient.RefreshTokenAsync(refreshToken, null, cancellationToken).ConfigureAwait(false);
+                var refreshResult = await oidcClient.RefreshTokenAsync(refreshToken, null, cancellationToken: cancellationToken).ConfigureAwait(false);
                 if (!refreshResult.IsError)
                 {
-                    RemoveRefreshToken();
-                    StoreRefreshToken(refreshResult.RefreshToken);
+                    if (!string.IsNullOrEmpty(refreshResult.RefreshToken))
+                    {
+                        RemoveRefreshToken();
+                        StoreRefreshToken(refreshResult.RefreshToken);
+                    }
                     logger.Log("Successfully obtained IdentityToken and AccessToken from RefreshToken");
                     return OIDCLoginResponseMessage.CreateSuccessResponse(refreshResult.IdentityToken, refreshResult.AccessToken, refreshResult.AccessTokenExpiration);
                 }
