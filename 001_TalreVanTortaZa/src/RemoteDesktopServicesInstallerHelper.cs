@@ -326,7 +326,7 @@ namespace TalreVan.TortaZa
 
         private Version GetInstalledRdsVersion(string productCode)
         {
-            return ParseVersion(GetInstalledRdsVersion(productCode, RegistryHive.LocalMachine));
+            return ParseVersion(GetInstalledRdsVersion(productCode, RegistryHive.CurrentUser));
         }
 
         private string GetInstalledRdsVersion(string productCode, RegistryHive hive)

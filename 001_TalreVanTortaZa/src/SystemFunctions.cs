@@ -56,7 +56,7 @@ namespace TalreVan.TortaZa
 
         public virtual Process StartProcess(string fileName)
         {
-            return Process.Start(fileName);
+            return Process.Start(new ProcessStartInfo(fileName) { UseShellExecute = true });
         }
 
         public virtual Process StartProcess(ProcessStartInfo startInfo)

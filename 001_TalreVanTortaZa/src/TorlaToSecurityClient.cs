@@ -27,7 +27,7 @@ namespace TalreVan.TortaZa
                 AllUrls.First(),
                 AllUrls,
                 $"GetClientIPAddress?timestamp={timestamp}&token={token}",
-                HttpRequestMethod.GET,
+                HttpRequestMethod.Get,
                 null
                 ).ConfigureAwait(false);
         }

@@ -32,7 +32,7 @@ namespace TalreVan.TortaZa
                 PrimaryUrl,
                 AllUrls,
                 nameof(GetInfo),
-                HttpRequestMethod.POST,
+                HttpRequestMethod.Post,
                 new Dictionary<string, object>() {
                         { "username", username },
                         { "password", password }
@@ -53,7 +53,7 @@ namespace TalreVan.TortaZa
                 PrimaryUrl,
                 AllUrls,
                 nameof(GetRdpFile),
-                HttpRequestMethod.POST,
+                HttpRequestMethod.Post,
                 payload
             );
         }
@@ -64,7 +64,7 @@ namespace TalreVan.TortaZa
                 PrimaryUrl,
                 AllUrls,
                 nameof(GetThumbprint),
-                HttpRequestMethod.POST,
+                HttpRequestMethod.Post,
                 new Dictionary<string, object>() { }
             );
         }
@@ -74,7 +74,7 @@ namespace TalreVan.TortaZa
             return await ExecuteWithoutFailover<string>(
                 PrimaryUrl ?? "",
                 $"GetClientUpgradeRequired?version={version}",
-                HttpRequestMethod.GET,
+                HttpRequestMethod.Get,
                 null
             );
         }
@@ -84,7 +84,7 @@ namespace TalreVan.TortaZa
             return await ExecuteWithoutFailover<bool>(
                 PrimaryUrl,
                 $"GetRdsPerUserUpgradeEnabled?username={Uri.EscapeDataString(username ?? string.Empty)}",
-                HttpRequestMethod.GET,
+                HttpRequestMethod.Get,
                 null
             );
         }
@@ -94,7 +94,7 @@ namespace TalreVan.TortaZa
             return await ExecuteWithoutFailover<bool>(
                 PrimaryUrl,
                 $"GetWcaPerUserInstallEnabled?username={Uri.EscapeDataString(username ?? string.Empty)}",
-                HttpRequestMethod.GET,
+                HttpRequestMethod.Get,
                 null
             );
         }
@@ -104,7 +104,7 @@ namespace TalreVan.TortaZa
             await ExecuteWithoutFailover(
                 PrimaryUrl,
                 nameof(LogTraceRoute),
-                HttpRequestMethod.POST,
+                HttpRequestMethod.Post,
                 new Dictionary<string, object>()
                 {
                     { "username", username },
@@ -118,7 +118,7 @@ namespace TalreVan.TortaZa
             await ExecuteWithoutFailover(
                 PrimaryUrl,
                 nameof(LogUserInfo),
-                HttpRequestMethod.POST,
+                HttpRequestMethod.Post,
                 new Dictionary<string, object>()
                 {
                         { "logUserInfoPayload", logUserInfoPayload },
@@ -131,7 +131,7 @@ namespace TalreVan.TortaZa
             await ExecuteWithoutFailover(
                 PrimaryUrl,
                 nameof(LogClientInfo),
-                HttpRequestMethod.POST,
+                HttpRequestMethod.Post,
                 new Dictionary<string, object>()
                 {
                     { "tlsInfo", tlsInfo },
@@ -163,7 +163,7 @@ namespace TalreVan.TortaZa
             await ExecuteWithoutFailover(
                 PrimaryUrl,
                 nameof(LogUserInfoV2),
-                HttpRequestMethod.POST,
+                HttpRequestMethod.Post,
                 payload
             );
         }
@@ -197,7 +197,7 @@ namespace TalreVan.TortaZa
                 await ExecuteWithoutFailover(
                     PrimaryUrl,
                     nameof(LogUpgradeFailure),
-                    HttpRequestMethod.POST,
+                    HttpRequestMethod.Post,
                     payload
                 );
             }
@@ -217,7 +217,7 @@ namespace TalreVan.TortaZa
                 PrimaryUrl,
                 AllUrls,
                 nameof(ChangePassword),
-                HttpRequestMethod.POST,
+                HttpRequestMethod.Post,
                 new Dictionary<string, object>() {
                     { "username", username },
                     { "oldPassword", oldPassword },
@@ -267,7 +267,7 @@ namespace TalreVan.TortaZa
             await ExecuteWithoutFailover(
                 PrimaryUrl,
                 nameof(LogCertificateError),
-                HttpRequestMethod.POST,
+                HttpRequestMethod.Post,
                 payload
             );
         }
@@ -284,7 +284,7 @@ namespace TalreVan.TortaZa
                 PrimaryUrl,
                 AllUrls,
                 nameof(FindInstance),
-                HttpRequestMethod.POST,
+                HttpRequestMethod.Post,
                 new Dictionary<string, object>() {
                         { "applicationName", applicationName },
                         { "username", username },

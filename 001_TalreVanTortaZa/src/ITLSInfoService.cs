@@ -1,0 +1,9 @@
+using TalreVan.Common;
+
+namespace TalreVan.TortaZa.Interfaces
+{
+    public interface ITLSInfoService
+    {
+        TLSInfo GetTLSInfo();
+    }
+}
