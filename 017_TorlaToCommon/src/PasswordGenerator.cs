@@ -71,13 +71,13 @@ namespace TorlaToCommon
 
         /// <summary>
         /// Returns a cryptographically random integer that is at least <paramref name="minValue"/>
-        /// and less than <paramref name="maxValue"/>.
+        /// and at most <paramref name="maxValue"/>.
         /// </summary>
         private static int NextRandom(int minValue, int maxValue)
         {
             random = random ?? RandomNumberGenerator.Create();
 
-            var range = (uint)(maxValue - minValue);
+            var range = (uint)(maxValue - minValue + 1);
             if (range == 0)
             {
                 return minValue;

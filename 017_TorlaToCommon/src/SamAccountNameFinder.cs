@@ -53,16 +53,17 @@ namespace TorlaToCommon
                 potentialSAMname = potentialSAMname.Substring(0, potentialSAMname.Length - 1);
             }
 
+            var baseSAMname = potentialSAMname;
             for (var i = 1; i <= 1000; i++)
             {
                 if (activeDirectoryAdapter.UserExists(potentialSAMname, domain, adUserName, adPassword))
                 {
                     var appenderValue = i.ToString(CultureInfo.InvariantCulture);
-                    var sam = potentialSAMname;
+                    var sam = baseSAMname;
 
-                    if (potentialSAMname.Length + appenderValue.Length > 20)
+                    if (baseSAMname.Length + appenderValue.Length > 20)
                     {
-                        sam = sam.Substring(0, potentialSAMname.Length - appenderValue.Length);
+                        sam = sam.Substring(0, baseSAMname.Length - appenderValue.Length);
                     }
 
                     potentialSAMname = sam + appenderValue;
