@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Xml.Serialization;
-using CargoWise.Common;
+using TalmeRo.Common;
 
 
 namespace Enterprise.RemoteDesktopServices
@@ -37,7 +37,7 @@ namespace Enterprise.RemoteDesktopServices
 				}
 				catch (Exception newException)
 				{
-					if (ex.IsCriticalException())
+					if (newException.IsCriticalException())
 						throw;
 
 					AsyncState = new AggregateException(

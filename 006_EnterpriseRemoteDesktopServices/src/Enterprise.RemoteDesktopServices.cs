@@ -2,7 +2,7 @@
  * Defines drive-mapping outcome codes, with Success as -1 and Disabled as 0, and the channel name
  * constants used when opening the channel.
  */
-using CargoWise.IO;
+using TalmeRo.IO;
 
 namespace Enterprise.RemoteDesktopServices
 {

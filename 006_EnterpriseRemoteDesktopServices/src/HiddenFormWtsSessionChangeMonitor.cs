@@ -5,7 +5,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Forms;
 using System.Windows.Threading;
-using CargoWise.Common;
+using TalmeRo.Common;
 using Microsoft.Win32;
 
 namespace Enterprise.RemoteDesktopServices

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Xml.Serialization;
-using CargoWise.Common;
+using TalmeRo.Common;
 
 namespace Enterprise.RemoteDesktopServices
 {

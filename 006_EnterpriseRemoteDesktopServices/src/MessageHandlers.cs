@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Xml.Serialization;
-using CargoWise.Common;
+using TalmeRo.Common;
 
 namespace Enterprise.RemoteDesktopServices
 {

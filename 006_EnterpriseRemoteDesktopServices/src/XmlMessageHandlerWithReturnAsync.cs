@@ -7,8 +7,8 @@
 using System;
 using System.IO;
 using System.Xml.Serialization;
-using CargoWise.Common;
-using CargoWise.IO;
+using TalmeRo.Common;
+using TalmeRo.IO;
 using Enterprise.RemoteDesktopServices.MessageElements;
 
 namespace Enterprise.RemoteDesktopServices

@@ -8,15 +8,15 @@ using System.Xml.Serialization;
 namespace Enterprise.RemoteDesktopServices.MessageElements
 {
 	[XmlSerializerAssembly("Enterprise.RemoteDesktopServices.Shared.XmlSerializers")]
-	public class CargoWiseOneCleanExitMessage
+	public class TalmeRoOneCleanExitMessage
 	{
 		public bool cleanExit;
 
-		public CargoWiseOneCleanExitMessage()
+		public TalmeRoOneCleanExitMessage()
 		{
 		}
 
-		public CargoWiseOneCleanExitMessage(bool cleanExit)
+		public TalmeRoOneCleanExitMessage(bool cleanExit)
 		{
 			this.cleanExit = cleanExit;
 		}

@@ -8,7 +8,7 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Xml.Serialization;
 
-using CargoWise.Interop.DataObjects;
+using TalmeRo.Interop.DataObjects;
 
 using Enterprise.RemoteDesktopServices;
 

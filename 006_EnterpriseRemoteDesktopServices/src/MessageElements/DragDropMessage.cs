@@ -11,7 +11,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Windows.Forms;
 using System.Xml.Serialization;
-using CargoWise.Interop.DataObjects;
+using TalmeRo.Interop.DataObjects;
 
 namespace Enterprise.RemoteDesktopServices.MessageElements
 {
@@ -163,8 +163,9 @@ namespace Enterprise.RemoteDesktopServices.MessageElements
             }
 
             /// <summary>
-            /// Recomputes a hash of fileData and compares it byte for byte with fileHash; a message
-            /// missing either array counts as corrupted.
+            /// Recomputes a hash of fileData, with MD5 when fileHash has MD5's 16 bytes and SHA256
+            /// otherwise, and compares it byte for byte with fileHash; a message missing either array
+            /// counts as corrupted.
             /// </summary>
             public bool IsDataCorrupted
             {
@@ -172,7 +173,7 @@ namespace Enterprise.RemoteDesktopServices.MessageElements
                 {
                     if ((this.fileHash != null) && (this.fileData != null))
                     {
-                        using (HashAlgorithm cryptoService = CreateHashObject(true))
+                        using (HashAlgorithm cryptoService = CreateHashObject(this.fileHash.Length != 16))
                         {
                             return(!this.fileHash.SequenceEqual(cryptoService.ComputeHash(this.fileData)));
                         }

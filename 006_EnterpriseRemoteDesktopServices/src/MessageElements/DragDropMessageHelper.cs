@@ -6,7 +6,7 @@
  */
 using System.IO;
 using System.Windows.Forms;
-using CargoWise.Interop.DataObjects;
+using TalmeRo.Interop.DataObjects;
 
 using System.Text.RegularExpressions;
 
@@ -44,7 +44,7 @@ namespace Enterprise.RemoteDesktopServices.MessageElements
 							var fileInfo = new FileInfo(fileDrop);
 							if (fileInfo.Exists)
 							{
-								mappable = CheckMappable(fileInfo);
+								mappable &= CheckMappable(fileInfo);
 								hasDataToSend = true;
 								size = checked(size + fileInfo.Length);
 							}

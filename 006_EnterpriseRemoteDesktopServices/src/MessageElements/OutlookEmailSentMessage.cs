@@ -17,6 +17,14 @@ namespace Enterprise.RemoteDesktopServices.MessageElements
 		protected Outlook.MailItem mailItem;
 		public readonly string header;
 
+		public OutlookEmailSentMessage(IEnterpriseChannel channel, string header, Outlook.MailItem mailItem)
+		{
+			this.channel = channel;
+			this.header = header;
+			this.mailItem = mailItem;
+			mailItem.PropertyChange += OnMailItem_Send;
+		}
+
 		void OnMailItem_Send(string mailSentMessage)
 		{
 			if (mailItem != null

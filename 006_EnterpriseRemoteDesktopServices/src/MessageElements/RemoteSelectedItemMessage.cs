@@ -4,7 +4,7 @@
  */
 using System;
 
-using CargoWise.Interop.DataObjects;
+using TalmeRo.Interop.DataObjects;
 
 using System.Xml.Serialization;
 

@@ -5,7 +5,7 @@
  */
 using System.Collections.Generic;
 
-using CargoWise.Interop.DataObjects;
+using TalmeRo.Interop.DataObjects;
 
 using System.Xml.Serialization;
 

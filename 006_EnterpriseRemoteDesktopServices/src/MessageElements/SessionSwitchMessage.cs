@@ -2,7 +2,7 @@
  * Carries the reason for a Windows session switch, such as a lock or a remote connect, as a
  * SessionSwitchReason.
  */
-using CargoWise.Interop.DataObjects;
+using TalmeRo.Interop.DataObjects;
 
 using System.Xml.Serialization;
 
