@@ -31,7 +31,8 @@ namespace Enterprise.RemoteDesktopServices.SessionKiller
                 {
                     var message = "The following " + displayType + " applications will be automatically closed:\r\n" +
                                   String.Join( "\r\n", processes.Select( p => "    " + p.MainWindowTitle ) );
-                    var result = MessageBox.Show( new Window( GetForegroundWindow() ), message, "TalmeRo " + displayType + " Services", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation );
+                    var foreground = GetForegroundWindow();
+                    var result = MessageBox.Show( foreground == IntPtr.Zero ? null : new Window( foreground ), message, "TalmeRo " + displayType + " Services", MessageBoxButtons.OKCancel, MessageBoxIcon.Exclamation );
                     if( result == DialogResult.Cancel )
                     {
                         return -1;
