@@ -17,7 +17,7 @@ namespace TalreVan.Common.Tests
 
         sealed class Client : WebFailover<object>
         {
-            public Client(bool sticky) : base(TimeSpan.FromMilliseconds(300), TimeSpan.FromSeconds(10))
+            public Client(bool sticky, int retryMilliseconds = 3000) : base(TimeSpan.FromMilliseconds(retryMilliseconds), TimeSpan.FromSeconds(10))
             {
                 EnableStickySessionCookies = sticky;
             }
@@ -53,7 +53,7 @@ namespace TalreVan.Common.Tests
             using var fast = new LoopbackServer((req, res) => Task.FromResult("{\"Name\":\"fast\"}"));
 
             var watch = Stopwatch.StartNew();
-            var reply = await new Client(false).Call<Reply>(new[] { slow.Url, fast.Url }, HttpRequestMethod.Get);
+            var reply = await new Client(false, 300).Call<Reply>(new[] { slow.Url, fast.Url }, HttpRequestMethod.Get);
 
             Assert.Equal("fast", reply.Name);
             Assert.True(watch.Elapsed < TimeSpan.FromSeconds(4));
