@@ -1,6 +1,6 @@
 using System;
 using System.Diagnostics;
-using CargoWise.ApplicationManager.Common;
+using TalmeRo.ApplicationManager.Common;
 
 namespace SelteTor
 {

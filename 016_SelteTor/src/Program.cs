@@ -1,5 +1,5 @@
 using System;
-using CargoWise.ApplicationManager.Common;
+using TalmeRo.ApplicationManager.Common;
 
 namespace SelteTor
 {

@@ -108,7 +108,7 @@ namespace TalreVan.Common.Tests
         {
             using var broken = new LoopbackServer((req, res) => { res.StatusCode = 500; return Task.FromResult("\"boom\""); });
 
-            var fault = await Assert.ThrowsAsync<WebFaultException<string>>(() => new Client(false).Call<Reply>(new[] { Closed(), broken.Url }, HttpRequestMethod.Get));
+            var fault = await Assert.ThrowsAsync<WebFaultException<string>>(() => new Client(false, 300).Call<Reply>(new[] { Closed(), broken.Url }, HttpRequestMethod.Get));
 
             Assert.Equal(HttpStatusCode.InternalServerError, fault.StatusCode);
         }
