@@ -1,4 +1,4 @@
-using CargoWiseNext.Infrastructure.Installations;
+using TalmeRoNext.Infrastructure.Installations;
 using System.Threading.Tasks;
 
 namespace TalreVan.WinzorClientStartup

@@ -40,9 +40,9 @@ namespace TalreVan.WinzorClientStartup
                 var process = ProcessStarter.Start(new ProcessStartInfo(command) { UseShellExecute = true });
                 await Task.Delay(500);
 
-                if (process == null || process.HasExited)
+                if (process != null && process.HasExited)
                 {
-                    string error = "Process exited prematurely, or failed to start.";
+                    string error = "Process exited prematurely.";
                     Logger.Error(error + ": " + command);
                     return TaskResult.ToTaskResult(error);
                 }

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using TalreVan.WinzorClientStartup.Launch;
 using NLog;
-using CargoWiseNext.Infrastructure.Installations;
+using TalmeRoNext.Infrastructure.Installations;
 
 namespace TalreVan.WinzorClientStartup
 {
