@@ -56,8 +56,8 @@ namespace TalreVan.GarleRia
         {
             var vm = (MainWindowViewModel)DataContext;
             await vm.CheckForUpgradeAndPerUserMigrationInBackgroundAsync(
-                showResultMessage: true,
-                installUpgrade: MainWindowViewModel.CanAutoInstallUpgrade());
+                force: true,
+                install: MainWindowViewModel.CanAutoInstallUpgrade());
         }
 
         public void CopyConnectionLogClick(Object sender, RoutedEventArgs e)

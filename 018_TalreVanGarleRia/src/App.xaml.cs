@@ -44,7 +44,7 @@ namespace TalreVan.GarleRia
             if (await CommandLineExecutionToken.TryExecuteAsync())
                 return;
 
-            var wcaClientEndpoint = new TorlaToSecurityClient(Properties.Settings.Default.BaseUrls);
+            var wcaClientEndpoint = new TorlaToSecurityClient(Settings.Default.BaseUrls);
             await CommandLineExecution.ExecuteCommandLine(wcaClientEndpoint);
 
             MoveLocalProfile.Execute();
@@ -56,7 +56,7 @@ namespace TalreVan.GarleRia
 
             if (MainWindow == null)
             {
-                Current.Resources["MainWindowViewModel"] = new MainWindowViewModel();
+                Current.Resources["MainWindowViewModel"] = TalreVan.GarleRia.MainWindow.CurrentDataContext;
 
                 MainWindow = new MainWindow();
 
@@ -88,8 +88,8 @@ namespace TalreVan.GarleRia
             _upgradeCheckScheduler = new UpgradeCheckScheduler(
                 Dispatcher,
                 () => vm.CheckForUpgradeAndPerUserMigrationInBackgroundAsync(
-                    showResultMessage: false,
-                    installUpgrade: MainWindowViewModel.CanAutoInstallUpgrade()));
+                    force: false,
+                    install: MainWindowViewModel.CanAutoInstallUpgrade()));
 
             _upgradeCheckScheduler.Start();
         }

@@ -223,8 +223,8 @@ namespace TalreVan.GarleRia
                     applicationType,
                     applicationId,
                     countryCode,
-                    sso: false,
-                    clientMachineName: "");
+                    reconnect: false,
+                    terminalServer: "");
                 Console.WriteLine(rdpFileContent ?? string.Empty);
             }
             catch (Exception ex)

@@ -15,7 +15,7 @@ namespace TalreVan.GarleRia
         }
 
 
-        protected override OIDCLoginRequestMessage.OIDCServer OIDCServerType => OIDCLoginRequestMessage.OIDCServer.JALMERIXIdP;
+        protected override OIDCLoginRequestMessage.OIDCServer OIDCServerType => OIDCLoginRequestMessage.OIDCServer.LanleTixIdP;
 
         protected override string OIDCServerUrl => Properties.Settings.Default.JALMERIXIdPOIDCUrl;
 

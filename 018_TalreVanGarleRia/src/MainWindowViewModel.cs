@@ -19,7 +19,7 @@ namespace TalreVan.GarleRia
     using System.Windows.Forms;
     using System.Windows.Threading;
     using System.Drawing;
-    using CommandLineExecutionToken;
+    using static CommandLineExecutionToken;
 
     public class MainWindowViewModel : INotifyPropertyChanged, IDisposable
     {
@@ -61,6 +61,8 @@ namespace TalreVan.GarleRia
                         var instance = AccessProvider.FindInstance(shortcutApplication.ApplicationId).ConfigureAwait(false).GetAwaiter().GetResult();
                         if (instance is not null)
                         {
+                            instance.Reconnection = shortcutApplication.Reconnection;
+                            instance.TerminalServer = shortcutApplication.TerminalServer;
                             application = instance;
                         }
                     }
@@ -562,7 +564,7 @@ namespace TalreVan.GarleRia
                         UpgradeCheckMessage = string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd HH:mm:ss}: Upgrade required, downloading upgrade", DateTime.Now);
                         try
                         {
-                            string localSetupPath = new FileCache(Environment.SpecialFolder.LocalApplicationData).SaveLocalFile(upgradePackageUrl, Settings.Default.StartMenuGroup, shareFile: null, fileExtension: ".exe");
+                            string localSetupPath = new FileCache(Environment.SpecialFolder.LocalApplicationData).SaveLocalFile(upgradePackageUrl, Settings.Default.StartMenuGroup, subDirectoryName: null, fileExtension: ".exe");
                             UpgradeCheckMessage = string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd HH:mm:ss}: Upgrade required, executing upgrade", DateTime.Now);
                             Settings.Default.UpgradeAttempted = Tuple.Create<Version, DateTime>(RunningVersion, DateTime.UtcNow);
                             Settings.Default.Save();

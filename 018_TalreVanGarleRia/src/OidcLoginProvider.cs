@@ -49,7 +49,7 @@ internal abstract class OidcLoginProvider : IOidcLoginProvider, IDisposable
                 domainHint = GetDomainHint();
                 if (string.IsNullOrEmpty(domainHint))
                 {
-                    return OIDCLoginResponseMessage.CreateFailedResponse(OIDCLoginResponseMessage.ErrorType.SYSTEM_ERROR, EmptyDomainHintMessage, string.Empty);
+                    return OIDCLoginResponseMessage.CreateFailedResponse(OIDCLoginResponseMessage.ErrorType.Exception, EmptyDomainHintMessage, string.Empty);
                 }
             }
 
@@ -62,7 +62,7 @@ internal abstract class OidcLoginProvider : IOidcLoginProvider, IDisposable
 
             OIDCLoginResponseMessage response = new OIDCLogin(redirectUri, RefreshTokenPath, GetOIDCWebLauncher(), new NullLogger(), null, null).PerformLogin(request, cancellationTokenSource.Token);
 
-            if (OIDCLoginResponseMessage.ErrorType.NONE == response.Error)
+            if (OIDCLoginResponseMessage.ErrorType.None == response.Error)
             {
                 // Cache the retrieved access token
                 accessToken = response.AccessToken;
@@ -72,7 +72,7 @@ internal abstract class OidcLoginProvider : IOidcLoginProvider, IDisposable
         }
         catch (Exception e)
         {
-            return OIDCLoginResponseMessage.CreateFailedResponse(OIDCLoginResponseMessage.ErrorType.GENERAL_FAILURE, e.Message, string.Empty);
+            return OIDCLoginResponseMessage.CreateFailedResponse(OIDCLoginResponseMessage.ErrorType.Exception, e.Message, string.Empty);
         }
     }
 

@@ -27,7 +27,7 @@ internal class PipeServer
                 pipeSecurity.AddAccessRule(pipeAccessRule);
 
                 CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromMinutes(5));
-                using (var server = NamedPipeServerStreamConstructors.New(
+                using (var server = NamedPipeServerStreamAcl.Create(
                     serverName,
                     PipeDirection.Out,
                     -1,

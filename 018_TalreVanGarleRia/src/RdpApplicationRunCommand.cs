@@ -74,7 +74,7 @@ namespace TalreVan.GarleRia
         /// <param name="parameter">The parameter.</param>
         public virtual void Execute(object parameter)
         {
-            string rdpFileContents = GetRDPFile(this.RdpFilePath).GetAwaiter().GetResult();
+            string rdpFileContents = GetRDPFile(this.RdpCachePath).GetAwaiter().GetResult();
             RDPFile rdpFile = new RDPFile(rdpFileContents);
 
             JwtSecurityToken tokenData = new JwtSecurityTokenHandler().ReadJwtToken(rdpFile.AccessToken);
@@ -191,7 +191,7 @@ namespace TalreVan.GarleRia
                     //Check if AT has expired. 
                     var rdpFile = new RDPFile(rdpFileContents);
                     JwtSecurityToken jwtSecurityToken = new JwtSecurityTokenHandler().ReadJwtToken(rdpFile.AccessToken);
-                    if (jwtSecurityToken.ValidTo < DateTime.Now)
+                    if (jwtSecurityToken.ValidTo < DateTime.UtcNow)
                     {
                         ConnectionInfo.Instance.Log("Error: Cached RDP File has expired");
                         throw;
@@ -303,6 +303,8 @@ namespace TalreVan.GarleRia
         }
 
         internal string RdpFilePath => FileCache.GetLocalFilePath(Settings.Default.StartMenuGroup, "RDP", application.ApplicationId + ".rdp");
+
+        internal string RdpCachePath => FileCache.GetLocalFilePath(Settings.Default.StartMenuGroup, "RDP", application.ApplicationId + "_rdp_file.dat");
 
         internal string ThumbprintPath => FileCache.GetLocalFilePath(Settings.Default.StartMenuGroup, "RDP", application.ApplicationId + "_token_thumbprint.txt");
 

@@ -186,7 +186,7 @@ namespace TalreVan.GarleRia
 
         void PerformLogin()
         {
-            OIDCLoginResponseMessage responseMessage = loginProvider.PerformLogin(forceLogin ? OIDCLoginRequestMessage.LoginPrompt.Login : OIDCLoginRequestMessage.LoginPrompt.None);
+            OIDCLoginResponseMessage responseMessage = loginProvider.PerformLogin(forceLogin ? OIDCLoginRequestMessage.LoginPrompt.Login : OIDCLoginRequestMessage.LoginPrompt.Default);
 
             if (responseMessage.Error != OIDCLoginResponseMessage.ErrorType.None)
             {
