@@ -13,17 +13,17 @@ namespace Enterprise.RemoteDesktopServices.Client
 		protected override FolderBrowserDialogResultMessage DoHandle(IEnterpriseChannel channel,
 			FolderBrowserDialogMessage message)
 		{
-			WriteLog("FolderBrowserDialogHandler", "Creating folder browser dialog", isVerbose: false);
+			WriteLog("FolderBrowserDialogHandler", "Creating folder browser dialog", enableExtraConnectionHistoryLog: false);
 			using FolderBrowserDialog dialog = message.GetFolderBrowserDialog();
 			var resultMessage = new FolderBrowserDialogResultMessage();
-			WriteLog("FolderBrowserDialogHandler", "Showing folder browser dialog", isVerbose: false);
+			WriteLog("FolderBrowserDialogHandler", "Showing folder browser dialog", enableExtraConnectionHistoryLog: false);
 			resultMessage.dialogResult = DialogOwner.ShowDialog(dialog);
 			resultMessage.selectedPath = dialog.SelectedPath;
 			if (resultMessage.dialogResult == DialogResult.OK && message.createDirectory && !Directory.Exists(resultMessage.selectedPath))
 			{
 				Directory.CreateDirectory(resultMessage.selectedPath);
 			}
-			WriteLog("FolderBrowserDialogHandler", "Folder selected: " + resultMessage.selectedPath, isVerbose: false);
+			WriteLog("FolderBrowserDialogHandler", "Folder selected: " + resultMessage.selectedPath, enableExtraConnectionHistoryLog: false);
 			return resultMessage;
 		}
 	}

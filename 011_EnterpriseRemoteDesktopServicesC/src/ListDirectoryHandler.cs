@@ -45,7 +45,7 @@ namespace Enterprise.RemoteDesktopServices.Client
 			{
 				if (!task.IsCompleted && (remainingTimeout <= 0 || !task.Wait(remainingTimeout)))
 				{
-					return new ListDirectoryResult(request.path, request.mode, ListDirectoryError.TimedOut);
+					return new ListDirectoryResult(request.path, request.mode, ListDirectoryError.Timeout);
 				}
 
 				return new ListDirectoryResult(request.path, request.mode, task.Result);
@@ -80,13 +80,13 @@ namespace Enterprise.RemoteDesktopServices.Client
 
 			if (string.IsNullOrEmpty(pathToSearch))
 			{
-				return mode == SearchMode.Directory
+				return mode == SearchMode.Directories
 					? Directory.GetLogicalDrives()
 					: new string[0];
 			}
 			else
 			{
-				return mode == SearchMode.Directory
+				return mode == SearchMode.Directories
 					? Directory.GetDirectories(pathToSearch)
 					: Directory.GetFiles(pathToSearch);
 			}

@@ -7,7 +7,7 @@ namespace Enterprise.RemoteDesktopServices.Client
     {
         public void Log(string message)
         {
-            UserNotification.WriteLog("OIDC", message, dumpStackTrace: false);
+            UserNotification.WriteLog("OIDC", message, enableExtraConnectionHistoryLog: false);
         }
 
         public void Log(Func<string> message)

@@ -6,7 +6,7 @@
  * TryAccessDataObject passes each token to GraphClientHelper until one account can reach the
  * object.
  */
-using CargoWise.Interop.DataObjects;
+using TalmeRo.Interop.DataObjects;
 using Identity=JALMERIX.OpenIDConnect.Login;
 using Microsoft.Identity.Client;
 using Microsoft.Identity.Client.Extensions.Msal;

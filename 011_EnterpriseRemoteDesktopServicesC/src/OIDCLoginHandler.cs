@@ -2,7 +2,7 @@ using System;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
-using CargoWise.Common;
+using TalmeRo.Common;
 using Enterprise.RemoteDesktopServices.Shared;
 using JALMERIX.OpenIDConnect.Login;
 
@@ -34,7 +34,7 @@ namespace Enterprise.RemoteDesktopServices.Client
                 oidcLoginFactory = () =>
                 {
                     var redirectUri =
-                        loginRequestMessage.ServerType == OIDCLoginRequestMessage.OIDCServer.WCA ||
+                        loginRequestMessage.ServerType == OIDCLoginRequestMessage.OIDCServer.LanleTixIdP ||
                         loginRequestMessage.ServerType == OIDCLoginRequestMessage.OIDCServer.Hyperion
                             ? OIDCLoginShared.GetRedirectURIWithRandomPort()
                             : "http://127.0.0.1/CargowiseOne/Authorize/";

@@ -39,7 +39,7 @@ namespace Enterprise.RemoteDesktopServices.Client
                     if (ClientExtensions.Entry != clientEntry)
                     {
                         string message = $"Client entry is being set to a different value [{clientEntry}] (from [{ClientExtensions.Entry}]), which is unexpected.";
-                        UserNotification.WriteError(message + " StackTrace:\r\n" + Environment.StackTrace);
+                        UserNotification.WriteError(message + " StackTrace:\r\n" + Environment.StackTrace, null);
                         UserNotification.ShowError(message);
                     }
 
@@ -51,7 +51,7 @@ namespace Enterprise.RemoteDesktopServices.Client
                 if (clientEntry == ClientEntry.None)
                 {
                     string message = $"Invalid client entry to initialize: [{clientEntry}].";
-                    UserNotification.WriteError(message + " StackTrace:\r\n" + Environment.StackTrace);
+                    UserNotification.WriteError(message + " StackTrace:\r\n" + Environment.StackTrace, null);
                     UserNotification.ShowError(message);
                     return;
                 }
@@ -116,7 +116,7 @@ namespace Enterprise.RemoteDesktopServices.Client
             MessageHandlers.Register("CLIP", new GetClientIPAddressMessageHandler());
             MessageHandlers.Register("SRPV", new ServerRDPVersionMessageHandler());
             MessageHandlers.Register("SMLR", new ServerMessageLoopReadyHandler());
-            MessageHandlers.Register("JEFF", new RequestKeepAliveHandler());
+            MessageHandlers.Register("KEEP", new RequestKeepAliveHandler());
             MessageHandlers.Register("LSTD", new ListDirectoryHandler());
             MessageHandlers.Register("FQMN", new GetFullyQualifiedMachineNameHandler());
             MessageHandlers.Register("CNRL", new CheckNetworkRoundLoopDelayHandler());
@@ -126,7 +126,7 @@ namespace Enterprise.RemoteDesktopServices.Client
             MessageHandlers.Register("OIDC", new OIDCLoginHandler(null));
             MessageHandlers.Register("CANL", new CancelOIDCLoginHandler());
             MessageHandlers.Register("WCAA", new WCAAuthenticationHandler());
-            MessageHandlers.Register("CWCE", new CargoWiseOneCleanExitMessageHandler());
+            MessageHandlers.Register("CWCE", new TalmeRoOneCleanExitMessageHandler());
             MessageHandlers.Register("STSM", new SystemToSystemTrustMessageHandler(null));
             MessageHandlers.Register("GMST", new GetAccessTokenForMicrosoftOffice365Handler());
             MessageHandlers.Register("WTSC", new WTSClientAddressHandler());

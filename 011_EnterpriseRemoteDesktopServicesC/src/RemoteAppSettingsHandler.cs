@@ -22,7 +22,7 @@ namespace Enterprise.RemoteDesktopServices.Client
                 {
                     URLHandlerServiceRegistration.RegisterInstance(
                         message.licenseKey, message.branchCode, null, "CWRDP", message.domain,
-                        message.instance);
+                        message.instance, null);
                 }
             }
 

@@ -6,7 +6,7 @@
  * returns null, leaving the flag for callers to check.
  */
 using System;
-using CargoWise.Interop.DataObjects;
+using TalmeRo.Interop.DataObjects;
 
 namespace Enterprise.RemoteDesktopServices.Client
 {

@@ -1,6 +1,6 @@
 using System;
 using System.Diagnostics;
-using CargoWise.Common;
+using TalmeRo.Common;
 using Enterprise.RemoteDesktopServices.MessageElements;
 
 namespace Enterprise.RemoteDesktopServices.Client

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Threading;
-using CargoWise.Common;
+using TalmeRo.Common;
 using Enterprise.RemoteDesktopServices.MessageElements;
 
 namespace Enterprise.RemoteDesktopServices.Client
@@ -15,7 +15,7 @@ namespace Enterprise.RemoteDesktopServices.Client
             {
                 switch (message.Command)
                 {
-                    case SaveLargeFileMessageCommand.Start:
+                    case SaveLargeFileMessageCommand.Begin:
                         FileJoiner.Initialize(message.FileName);
 
                         return new SaveLargeFileResponseMessage
@@ -23,14 +23,14 @@ namespace Enterprise.RemoteDesktopServices.Client
                             FileId = FilePathMemory.Instance.GetNewFileId(message.FileName)
                         };
 
-                    case SaveLargeFileMessageCommand.Append:
+                    case SaveLargeFileMessageCommand.Data:
                         string tempFilePath;
                         if (!FilePathMemory.Instance.TryGetFilePath(message.FileId, out tempFilePath))
                         {
                             return new SaveLargeFileResponseMessage
                             {
                                 FileId = message.FileId,
-                                Error = SaveFileErrorCode.InvalidFileId,
+                                Error = SaveFileErrorCode.FileMatchingIdNotFound,
                             };
                         }
 
@@ -39,7 +39,7 @@ namespace Enterprise.RemoteDesktopServices.Client
                             return new SaveLargeFileResponseMessage
                             {
                                 FileId = message.FileId,
-                                Error = SaveFileErrorCode.InvalidData
+                                Error = SaveFileErrorCode.CorruptedData
                             };
                         }
 
@@ -50,14 +50,14 @@ namespace Enterprise.RemoteDesktopServices.Client
                             FileId = message.FileId
                         };
 
-                    case SaveLargeFileMessageCommand.Complete:
+                    case SaveLargeFileMessageCommand.End:
                         string completedFilePath;
                         if (!FilePathMemory.Instance.TryGetFilePath(message.FileId, out completedFilePath))
                         {
                             return new SaveLargeFileResponseMessage
                             {
                                 FileId = message.FileId,
-                                Error = SaveFileErrorCode.InvalidFileId,
+                                Error = SaveFileErrorCode.FileMatchingIdNotFound,
                             };
                         }
 
@@ -79,7 +79,7 @@ namespace Enterprise.RemoteDesktopServices.Client
                 return new SaveLargeFileResponseMessage
                 {
                     FileId = message.FileId,
-                    Error = SaveFileErrorCode.Failure,
+                    Error = SaveFileErrorCode.Unknown,
                     ErrorMessage = ex.ToString()
                 };
             }

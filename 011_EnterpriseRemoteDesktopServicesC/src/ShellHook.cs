@@ -13,7 +13,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 
-using CargoWise.Interop;
+using TalmeRo.Interop;
 
 namespace Enterprise.RemoteDesktopServices.Client
 {

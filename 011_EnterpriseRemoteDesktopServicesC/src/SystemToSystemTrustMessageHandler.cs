@@ -1,6 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using CargoWise.Common;
+using TalmeRo.Common;
 using Enterprise.RemoteDesktopServices.MessageElements;
 
 namespace Enterprise.RemoteDesktopServices.Client

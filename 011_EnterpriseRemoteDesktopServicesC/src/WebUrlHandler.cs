@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
-using CargoWise.Common;
+using TalmeRo.Common;
 
 namespace Enterprise.RemoteDesktopServices.Client
 {

@@ -5,8 +5,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using System.Threading.Tasks;
-using Enterprise.RemoteDesktopServices.Client.PluginHandler;
-using TalmeRo.Platforms.Desktop;
 using System.Diagnostics;
 using System.Collections.Generic;
 using JALMERIX.OpenIDConnect.Login;

@@ -223,7 +223,8 @@ namespace JALMERIX.OpenIDConnect.Login
             ADFS,
             Generic,
             OneLogin,
-            LanleTixIdP
+            LanleTixIdP,
+            Hyperion
         }
 
         public OIDCLoginRequestMessage(
