@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
-using TalreVan.TortaZa.TorlaToServiceRest;
 using WpfAnimatedGif;
 
 #nullable enable

@@ -105,7 +105,7 @@ namespace TalreVan.BelraTorLegacy
 
         public IDialogProvider DialogProvider { get; set; }
 
-        private void OnAutoLogin(TorlaToAccessInfo info)
+        internal void OnAutoLogin(TorlaToAccessInfo info)
         {
             this.LoggedInUserName = Settings.Default.Username;
             this.LoggedInPassword = Settings.Default.Password;
