@@ -1,8 +1,8 @@
 // Stand-in for Outlook and its interop assembly (Microsoft.Office.Interop.Outlook, not served): the
 // members the suite calls. Items live as text files under <temp>/Outlook: Save writes the draft,
-// SaveAs the given path, Display writes the shown mail to Displayed/, and Send (the user's click in
-// Outlook) files it under Sent/ and raises the item's property change for "ReceivedTime" as Outlook
-// does once the mail is sent.
+// SaveAs the given path, Display writes the shown mail to Displayed/ and then plays the user who
+// clicks Send at once, and Send files it under Sent/ and raises the item's property change for
+// "ReceivedTime" as Outlook does once the mail is sent.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -68,7 +68,11 @@ namespace Microsoft.Office.Interop.Outlook
             File.WriteAllText(Path, $"To: {Recipients}\r\nSubject: {Subject}\r\n");
         }
 
-        public void Display(object Modal = null) => SaveAs(Path.Combine(Folder, "Displayed", entryId + ".msg"));
+        public void Display(object Modal = null)
+        {
+            SaveAs(Path.Combine(Folder, "Displayed", entryId + ".msg"));
+            Send();
+        }
 
         public void Send()
         {
