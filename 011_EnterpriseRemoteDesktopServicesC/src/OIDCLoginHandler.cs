@@ -29,9 +29,10 @@ namespace Enterprise.RemoteDesktopServices.Client
                 return;
             }
 
-            if (oidcLoginFactory == null)
+            var factory = oidcLoginFactory;
+            if (factory == null)
             {
-                oidcLoginFactory = () =>
+                factory = () =>
                 {
                     var redirectUri =
                         loginRequestMessage.ServerType == OIDCLoginRequestMessage.OIDCServer.LanleTixIdP ||
@@ -43,7 +44,7 @@ namespace Enterprise.RemoteDesktopServices.Client
                 };
             }
 
-            var oidcLogin = oidcLoginFactory();
+            var oidcLogin = factory();
 
             var messageChannel = (MessageChannel)channel;
 

@@ -2,10 +2,12 @@
 // http and https and serves discovery, keys (JWKS), authorize (answers at once with a code, as a user who signs in),
 // token (authorization_code with PKCE, refresh_token, client_credentials with a private_key_jwt client assertion),
 // and userinfo. Tokens are RS256 JWTs signed with a key made at start; the issuer is the scheme and host asked.
-// Usage: IdentityProvider [--port N] [--https-port N] [--clients DIR] [--token-lifetime SECONDS]
+// Usage: IdentityProvider [--port N] [--https-port N] [--clients DIR] [--public-clients ID,ID] [--token-lifetime SECONDS]
 //   port 0 (the default) takes a free port; the first two lines written are the http and https base addresses.
 //   --clients DIR: the certificate (PEM or DER) of each client_credentials client, in DIR/<client_id>.pem|.cer|.crt,
 //   read at each request; the client assertion's signature is checked against it.
+//   --public-clients: the client ids that may sign users in (default: any); for another, authorize shows an error
+//   page and does not redirect (RFC 6749 4.1.2.1), so the sign-in waits as a user left on that page.
 //   The https certificate (CN=127.0.0.1) is kept in the user's My store and trusted in the user's Root store.
 using System;
 using System.Collections.Concurrent;
@@ -33,6 +35,7 @@ for (var i = 0; i + 1 < args.Length; i += 2) options[args[i].TrimStart('-')] = a
 int Option(string name, int value) => options.TryGetValue(name, out var v) ? int.Parse(v) : value;
 var clientsDir = options.GetValueOrDefault("clients", Path.Combine(Path.GetTempPath(), "IdentityProvider", "clients"));
 var tokenLifetime = Option("token-lifetime", 3600);
+var publicClients = options.GetValueOrDefault("public-clients")?.Split(',');
 const string User = "user";
 
 var signingKey = new RsaSecurityKey(RSA.Create(2048)) { KeyId = Guid.NewGuid().ToString("N") };
@@ -136,6 +139,8 @@ app.MapGet("/authorize", (HttpContext c) =>
     string redirectUri = q["redirect_uri"];
     if (string.IsNullOrEmpty(redirectUri) || q["response_type"] != "code")
         return Results.BadRequest("redirect_uri and response_type=code are required.");
+    if (publicClients != null && !publicClients.Contains((string)q["client_id"]))
+        return Results.BadRequest($"unauthorized_client: unknown client '{q["client_id"]}'.");
     var code = Base64UrlEncoder.Encode(RandomNumberGenerator.GetBytes(32));
     codes[code] = q.ToDictionary(p => p.Key, p => (string)p.Value);
     var separator = redirectUri.Contains('?') ? "&" : "?";
