@@ -41,7 +41,7 @@ const string User = "user";
 var signingKey = new RsaSecurityKey(RSA.Create(2048)) { KeyId = Guid.NewGuid().ToString("N") };
 var credentials = new SigningCredentials(signingKey, SecurityAlgorithms.RsaSha256);
 var codes = new ConcurrentDictionary<string, Dictionary<string, string>>();
-var refreshTokens = new ConcurrentDictionary<string, string>();
+var refreshTokens = new ConcurrentDictionary<string, (string ClientId, string Sid, string Scope)>();
 var handler = new JwtSecurityTokenHandler { MapInboundClaims = false };
 
 var builder = WebApplication.CreateSlimBuilder();
@@ -66,14 +66,14 @@ string Sign(HttpContext c, string audience, IDictionary<string, object> claims, 
 IResult Error(string error, string description, int status = 400) =>
     Results.Json(new { error, error_description = description }, statusCode: status);
 
-IResult Tokens(HttpContext c, string clientId, string scope, string nonce)
+IResult Tokens(HttpContext c, string clientId, string sid, string scope, string nonce)
 {
     var accessToken = Sign(c, clientId, new Dictionary<string, object> { ["sub"] = User, ["client_id"] = clientId, ["scope"] = scope }, tokenLifetime);
     var hash = SHA256.HashData(Encoding.ASCII.GetBytes(accessToken));
-    var idClaims = new Dictionary<string, object> { ["sub"] = User, ["name"] = User, ["at_hash"] = Base64UrlEncoder.Encode(hash, 0, 16) };
+    var idClaims = new Dictionary<string, object> { ["sub"] = User, ["name"] = User, ["sid"] = sid, ["at_hash"] = Base64UrlEncoder.Encode(hash, 0, 16) };
     if (nonce != null) idClaims["nonce"] = nonce;
     var refreshToken = Base64UrlEncoder.Encode(RandomNumberGenerator.GetBytes(32));
-    refreshTokens[refreshToken] = clientId + " " + scope;
+    refreshTokens[refreshToken] = (clientId, sid, scope);
     return Results.Json(new
     {
         access_token = accessToken,
@@ -143,6 +143,7 @@ app.MapGet("/authorize", (HttpContext c) =>
         return Results.BadRequest($"unauthorized_client: unknown client '{q["client_id"]}'.");
     var code = Base64UrlEncoder.Encode(RandomNumberGenerator.GetBytes(32));
     codes[code] = q.ToDictionary(p => p.Key, p => (string)p.Value);
+    codes[code]["sid"] = Guid.NewGuid().ToString("N"); // the sign-in session, kept by its refresh tokens
     var separator = redirectUri.Contains('?') ? "&" : "?";
     return Results.Redirect($"{redirectUri}{separator}code={code}&state={Uri.EscapeDataString(q["state"].ToString())}&iss={Uri.EscapeDataString(Issuer(c))}");
 });
@@ -164,11 +165,11 @@ app.MapPost("/token", async (HttpContext c) =>
                 if (expected != challenge)
                     return Error("invalid_grant", "PKCE code_verifier does not match the code_challenge.");
             }
-            return Tokens(c, request["client_id"], request.GetValueOrDefault("scope"), request.GetValueOrDefault("nonce"));
+            return Tokens(c, request["client_id"], request["sid"], request.GetValueOrDefault("scope"), request.GetValueOrDefault("nonce"));
         case "refresh_token":
-            if (!refreshTokens.TryRemove((string)form["refresh_token"] ?? string.Empty, out var grant) || grant.Split(' ')[0] != form["client_id"])
+            if (!refreshTokens.TryRemove((string)form["refresh_token"] ?? string.Empty, out var grant) || grant.ClientId != form["client_id"])
                 return Error("invalid_grant", "Unknown refresh token.");
-            return Tokens(c, grant.Split(' ')[0], grant.Substring(grant.IndexOf(' ') + 1), null);
+            return Tokens(c, grant.ClientId, grant.Sid, grant.Scope, null);
         case "client_credentials":
             return ClientCredentials(c, form);
         default:

@@ -1,0 +1,111 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using JALMERIX.OpenIDConnect.Login;
+using Xunit;
+using static JALMERIX.OpenIDConnect.Login.OIDCLoginRequestMessage;
+
+namespace Enterprise.RemoteDesktopServices.Client.Tests
+{
+    /// <summary>
+    /// The server application's sign-in requests ("OIDC", "CANL") through the host stand-in's channel, against the
+    /// identity-provider stand-in (stubs/IdentityProvider, which knows the client "cwo"); the browser is
+    /// stubs/bin/xdg-open, first on PATH in ./build.sh test. The fixed redirect listens on port 80.
+    /// </summary>
+    public sealed class OidcLoginJobTests : IDisposable
+    {
+        readonly Process identityProvider;
+        readonly string authority;
+
+        public OidcLoginJobTests()
+        {
+            var root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "Suite.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
+            var dll = Path.Combine(root, "stubs", "IdentityProvider", "bin", "Debug", "net10.0", "IdentityProvider.dll");
+            identityProvider = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --public-clients cwo") { UseShellExecute = false, RedirectStandardOutput = true });
+            authority = identityProvider.StandardOutput.ReadLine();
+        }
+
+        public void Dispose() => identityProvider.Kill();
+
+        OIDCLoginResponseMessage Login(PluginSession session, OIDCServer serverType, LoginPrompt prompt = LoginPrompt.Login, string clientId = "cwo", int timeoutSeconds = 30, Guid requestId = default)
+        {
+            var request = new OIDCLoginRequestMessage(new Uri(authority), clientId, string.Empty, new[] { "openid", "profile", "offline_access" },
+                prompt, serverType, "Signed in", "Failed", timeoutSeconds, string.Empty, requestId);
+            return (OIDCLoginResponseMessage)session.Request<OIDCLoginRequestMessage, OIDCLoginResponseMessage>("OIDC", request);
+        }
+
+        static string Claim(string jwt, string name)
+        {
+            var payload = jwt.Split('.')[1].Replace('-', '+').Replace('_', '/');
+            var json = Encoding.UTF8.GetString(Convert.FromBase64String(payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=')));
+            return Regex.Match(json, $"\"{name}\":\"([^\"]*)\"").Groups[1].Value;
+        }
+
+        [Fact]
+        public void Oidc_RandomPortRedirect_RepliesWithTheTokens()
+        {
+            using var session = new PluginSession();
+            var response = Login(session, OIDCServer.LanleTixIdP);
+
+            Assert.Equal(OIDCLoginResponseMessage.ErrorType.None, response.Error);
+            Assert.Equal("user", Claim(response.IdentityToken, "sub"));
+            Assert.Equal(authority, Claim(response.AccessToken, "iss"));
+        }
+
+        [Fact]
+        public void Oidc_FixedPort80Redirect_AndEachRequestChoosesByItsOwnServerType()
+        {
+            using var session = new PluginSession();
+            Assert.Equal(OIDCLoginResponseMessage.ErrorType.None, Login(session, OIDCServer.Generic).Error);
+
+            var port80 = new TcpListener(IPAddress.Loopback, 80);
+            port80.Start();
+            try
+            {
+                Assert.Equal(OIDCLoginResponseMessage.ErrorType.None, Login(session, OIDCServer.LanleTixIdP).Error);
+                Assert.Equal(OIDCLoginResponseMessage.ErrorType.Exception, Login(session, OIDCServer.Generic).Error);
+            }
+            finally
+            {
+                port80.Stop();
+            }
+        }
+
+        [Fact]
+        public void Oidc_SecondSignIn_UsesTheKeptRefreshTokenWithoutBrowser()
+        {
+            using var session = new PluginSession();
+            var first = Login(session, OIDCServer.LanleTixIdP);
+            var second = Login(session, OIDCServer.LanleTixIdP, LoginPrompt.Default);
+
+            Assert.Equal(OIDCLoginResponseMessage.ErrorType.None, second.Error);
+            Assert.NotEqual(first.AccessToken, second.AccessToken);
+            // The same sign-in session: the provider was not visited through the browser again.
+            Assert.Equal(Claim(first.IdentityToken, "sid"), Claim(second.IdentityToken, "sid"));
+        }
+
+        [Fact]
+        public void PendingSignIn_EndsOnCanl_OrAfterItsTimeout()
+        {
+            using var session = new PluginSession();
+            // The provider does not know this client: the browser stays on its error page and the sign-in waits.
+            var requestId = Guid.NewGuid();
+            var redirectPort = new NetworkHelper().GetAvailablePort();
+            var pending = Task.Run(() => Login(session, OIDCServer.LanleTixIdP, clientId: "unknown", requestId: requestId));
+            Assert.True(SpinWait.SpinUntil(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == redirectPort), 20000));
+            session.Send("CANL", requestId.ToString());
+            Assert.Equal(OIDCLoginResponseMessage.ErrorType.OperationCanceled, pending.Result.Error);
+
+            Assert.Equal(OIDCLoginResponseMessage.ErrorType.Timeout, Login(session, OIDCServer.LanleTixIdP, clientId: "unknown", timeoutSeconds: 2).Error);
+        }
+    }
+}
