@@ -2,6 +2,7 @@
 // http and https and serves discovery, keys (JWKS), authorize (answers at once with a code, as a user who signs in),
 // token (authorization_code with PKCE, refresh_token, client_credentials with a private_key_jwt client assertion),
 // and userinfo. Tokens are RS256 JWTs signed with a key made at start; the issuer is the scheme and host asked.
+// Each browser sign-in is a session (the id token's sid), which its refresh tokens keep.
 // Usage: IdentityProvider [--port N] [--https-port N] [--clients DIR] [--public-clients ID,ID] [--token-lifetime SECONDS]
 //   port 0 (the default) takes a free port; the first two lines written are the http and https base addresses.
 //   --clients DIR: the certificate (PEM or DER) of each client_credentials client, in DIR/<client_id>.pem|.cer|.crt,
