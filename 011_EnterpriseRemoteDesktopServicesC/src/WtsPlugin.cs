@@ -39,6 +39,8 @@ namespace Enterprise.RemoteDesktopServices.Client
                 return;
             }
 
+            RunPipeServers();
+
             if (listener == null && pChannelMgr != null)
             {
                 string channelName = GetChannelName();
