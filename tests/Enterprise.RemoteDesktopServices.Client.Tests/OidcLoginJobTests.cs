@@ -1,9 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -48,6 +46,15 @@ namespace Enterprise.RemoteDesktopServices.Client.Tests
             var payload = jwt.Split('.')[1].Replace('-', '+').Replace('_', '/');
             var json = Encoding.UTF8.GetString(Convert.FromBase64String(payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=')));
             return Regex.Match(json, $"\"{name}\":\"([^\"]*)\"").Groups[1].Value;
+        }
+
+        /// <summary>The plug-in's log lines of browsers launched for that client.</summary>
+        static int BrowserLaunches(string clientId)
+        {
+            var log = Path.Combine(LogService.LogsFolderPath, Process.GetCurrentProcess().Id + ".txt");
+            if (!File.Exists(log)) return 0;
+            using var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+            return Regex.Matches(reader.ReadToEnd(), "Launch webbrowser: .*client_id=" + clientId + "&").Count;
         }
 
         [Fact]
@@ -99,13 +106,13 @@ namespace Enterprise.RemoteDesktopServices.Client.Tests
             using var session = new PluginSession();
             // The provider does not know this client: the browser stays on its error page and the sign-in waits.
             var requestId = Guid.NewGuid();
-            var redirectPort = new NetworkHelper().GetAvailablePort();
-            var pending = Task.Run(() => Login(session, OIDCServer.LanleTixIdP, clientId: "unknown", requestId: requestId));
-            Assert.True(SpinWait.SpinUntil(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == redirectPort), 20000));
+            var launches = BrowserLaunches("unknown");
+            var pending = Task.Run(() => Login(session, OIDCServer.Generic, clientId: "unknown", requestId: requestId));
+            Assert.True(SpinWait.SpinUntil(() => BrowserLaunches("unknown") > launches, 20000));
             session.Send("CANL", requestId.ToString());
             Assert.Equal(OIDCLoginResponseMessage.ErrorType.OperationCanceled, pending.Result.Error);
 
-            Assert.Equal(OIDCLoginResponseMessage.ErrorType.Timeout, Login(session, OIDCServer.LanleTixIdP, clientId: "unknown", timeoutSeconds: 2).Error);
+            Assert.Equal(OIDCLoginResponseMessage.ErrorType.Timeout, Login(session, OIDCServer.Generic, clientId: "unknown", timeoutSeconds: 2).Error);
         }
     }
 }
