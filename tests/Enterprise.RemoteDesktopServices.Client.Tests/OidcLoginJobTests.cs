@@ -15,26 +15,22 @@ namespace Enterprise.RemoteDesktopServices.Client.Tests
 {
     /// <summary>
     /// The server application's sign-in requests ("OIDC", "CANL") through the host stand-in's channel, against the
-    /// identity-provider stand-in (stubs/IdentityProvider, which knows the client "cwo"); the browser is
+    /// identity-provider stand-in (stubs/IdentityProvider, which knows the public client "plugin"); the browser is
     /// stubs/bin/xdg-open, first on PATH in ./build.sh test. The fixed redirect listens on port 80.
     /// </summary>
     public sealed class OidcLoginJobTests : IDisposable
     {
-        readonly Process identityProvider;
+        readonly IdentityProvider.IdentityProviderProcess identityProvider = new IdentityProvider.IdentityProviderProcess("--public-clients plugin");
         readonly string authority;
 
         public OidcLoginJobTests()
         {
-            var root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "Suite.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
-            var dll = Path.Combine(root, "stubs", "IdentityProvider", "bin", "Debug", "net10.0", "IdentityProvider.dll");
-            identityProvider = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --public-clients cwo") { UseShellExecute = false, RedirectStandardOutput = true });
-            authority = identityProvider.StandardOutput.ReadLine();
+            authority = identityProvider.HttpAuthority;
         }
 
-        public void Dispose() => identityProvider.Kill();
+        public void Dispose() => identityProvider.Dispose();
 
-        OIDCLoginResponseMessage Login(PluginSession session, OIDCServer serverType, LoginPrompt prompt = LoginPrompt.Login, string clientId = "cwo", int timeoutSeconds = 30, Guid requestId = default)
+        OIDCLoginResponseMessage Login(PluginSession session, OIDCServer serverType, LoginPrompt prompt = LoginPrompt.Login, string clientId = "plugin", int timeoutSeconds = 30, Guid requestId = default)
         {
             var request = new OIDCLoginRequestMessage(new Uri(authority), clientId, string.Empty, new[] { "openid", "profile", "offline_access" },
                 prompt, serverType, "Signed in", "Failed", timeoutSeconds, string.Empty, requestId);
