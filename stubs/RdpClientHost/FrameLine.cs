@@ -1,3 +1,4 @@
+// Part of the remote-desktop client stand-in (RdpClientHost): the line format of its frames.
 using System;
 using System.Text;
 

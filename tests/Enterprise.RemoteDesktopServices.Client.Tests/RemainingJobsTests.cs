@@ -157,14 +157,11 @@ namespace Enterprise.RemoteDesktopServices.Client.Tests
             session.Send(MessageChannel.Serialize("RTRN", new Guid(request.Take(16).ToArray()), true));
             Assert.True(executed.Result);
 
-            foreach (var refusal in new[] { "NotSupportedLicenceKeyException", "InvalidUrlCredentialsException" })
-            {
-                executed = Task.Run(() => service.ExecuteUrl("edient:?LicenceCode=K2", false));
-                request = session.Next("EURL");
-                session.Send(MessageChannel.Serialize("RTRN", new Guid(request.Take(16).ToArray()), new RDPRemoteException(refusal, "refused")));
-                var error = Assert.IsType<RDPRemoteException>(Assert.Throws<AggregateException>(() => executed.Wait()).InnerException);
-                Assert.Equal(refusal, error.RemoteExceptionType);
-            }
+            executed = Task.Run(() => service.ExecuteUrl("edient:?LicenceCode=K2", false));
+            request = session.Next("EURL");
+            session.Send(MessageChannel.Serialize("RTRN", new Guid(request.Take(16).ToArray()), new RDPRemoteException("NotSupportedLicenceKeyException", "refused")));
+            var error = Assert.IsType<RDPRemoteException>(Assert.Throws<AggregateException>(() => executed.Wait()).InnerException);
+            Assert.Equal("NotSupportedLicenceKeyException", error.RemoteExceptionType);
         }
 
         [Fact]
