@@ -9,8 +9,7 @@ namespace TalreVan.TortaZa
         [Flags]
         internal enum CryptProtectFlags
         {
-            CRYPTPROTECT_UI_FORBIDDEN = 0x1,
-            CRYPTPROTECT_LOCAL_MACHINE = 0x4
+            CRYPTPROTECT_UI_FORBIDDEN = 0x1
         }
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]

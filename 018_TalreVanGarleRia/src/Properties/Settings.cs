@@ -42,7 +42,7 @@ namespace TalreVan.GarleRia.Properties
         }
 
         [UserScopedSetting]
-        [DefaultSettingValue("https://login.microsoftonline.com/organizations/v2.0")]
+        [DefaultSettingValue("https://localhost/")]
         public string AzureOIDCUrl
         {
             get => (string)this[nameof(AzureOIDCUrl)];
