@@ -18,15 +18,9 @@ namespace TalreVan.BelraTorLegacy
     {
         private UpgradeCheckScheduler upgradeCheckScheduler;
 
-        public App() : this(new BelraTorExceptionHandlerProvider())
+        public App()
         {
-        }
-
-        protected App(IBelraTorExceptionHandlerProvider exceptionHandlerProvider)
-        {
-            if (exceptionHandlerProvider == null)
-                throw new ArgumentNullException(nameof(exceptionHandlerProvider));
-
+            var exceptionHandlerProvider = new BelraTorExceptionHandlerProvider();
             Current.DispatcherUnhandledException += exceptionHandlerProvider.OnDispatcherUnhandledException;
             AppDomain.CurrentDomain.UnhandledException += exceptionHandlerProvider.OnDomainUnhandledException;
             System.Threading.Tasks.TaskScheduler.UnobservedTaskException += exceptionHandlerProvider.OnUnobservedTaskException;
