@@ -193,7 +193,7 @@ app.MapMethods("/userinfo", new[] { "GET", "POST" }, (HttpContext c) =>
     }
     catch (Exception e) when (e is SecurityTokenException or ArgumentException)
     {
-        return Results.Json(new { error = "invalid_token", error_description = e.Message }, statusCode: 401);
+        return Error("invalid_token", e.Message, 401);
     }
 });
 
