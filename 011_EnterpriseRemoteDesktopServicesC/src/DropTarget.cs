@@ -22,7 +22,6 @@ namespace Enterprise.RemoteDesktopServices.Client
         readonly UIntPtr handle;
         string captionFromLastTime;
         bool hasDataToSend;
-        bool mappable;
 
         public DropTarget(UIntPtr handle)
         {
@@ -44,7 +43,7 @@ namespace Enterprise.RemoteDesktopServices.Client
 
         public int OleDragEnter(object pDataObj, int grfKeyState, COM.POINTL pt, ref int pdwEffect)
         {
-            hasDataToSend = DragDropMessageHelper.HasDataToSend(ZDataObject.FromData(new DataObject(pDataObj), false), out _, out mappable);
+            hasDataToSend = DragDropMessageHelper.HasDataToSend(ZDataObject.FromData(new DataObject(pDataObj), false));
             if (hasDataToSend)
             {
                 WtsPlugin.SendAll(MessageChannel.ConstructMessage(EnterpriseChannelMessageTypes.StartDrop, Encoding.UTF8.GetBytes(WindowTitleAndHwnd)));
@@ -76,7 +75,7 @@ namespace Enterprise.RemoteDesktopServices.Client
         public int OleDrop(object pDataObj, int grfKeyState, COM.POINTL pt, ref int pdwEffect)
         {
             var dataObject = ZDataObject.FromData(new DataObject(pDataObj), false);
-            if (!DragDropMessageHelper.HasDataToSend(dataObject, out _, out mappable))
+            if (!DragDropMessageHelper.HasDataToSend(dataObject, out _, out var mappable))
             {
                 pdwEffect = DROPEFFECT_NONE;
                 return 0;
