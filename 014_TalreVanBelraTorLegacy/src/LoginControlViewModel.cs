@@ -57,11 +57,7 @@ namespace TalreVan.BelraTorLegacy
                           Settings.Default.Password = password;
                           Settings.Default.Save();
                           MainWindowViewModel.OnAutoLogin(info);
-                      }, ex =>
-                      {
-                          OnLoginError(ex);
-                          MainWindowViewModel.IsLoading = false;
-                      });
+                      }, MainWindowViewModel.OnAutoLoginError);
         }
 
         public void OnLoginError(Exception ex)

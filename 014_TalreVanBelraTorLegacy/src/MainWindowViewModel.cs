@@ -136,7 +136,7 @@ namespace TalreVan.BelraTorLegacy
             }
         }
 
-        private void OnAutoLoginError(Exception ex)
+        internal void OnAutoLoginError(Exception ex)
         {
             this.LoginControlViewModel.OnLoginError(ex);
             this.IsLoading = false;
