@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Text;
+using TalmeRo.Interop;
 
 namespace Enterprise.RemoteDesktopServices.Client
 {
@@ -25,7 +26,7 @@ namespace Enterprise.RemoteDesktopServices.Client
         public static string GetWindowCaption(UIntPtr hWnd)
         {
             var caption = new StringBuilder(256);
-            GetWindowText(new IntPtr((long)hWnd.ToUInt64()), caption, caption.Capacity);
+            GetWindowText(UnsafeNativeMethods.Convert(hWnd), caption, caption.Capacity);
             return caption.ToString();
         }
 
