@@ -5,18 +5,16 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using System.Xml.Serialization;
 using Enterprise.RemoteDesktopServices.MessageElements;
 using Enterprise.URLHandler;
 using Microsoft.Win32;
 using Xunit;
+using static Enterprise.RemoteDesktopServices.Client.Tests.PluginSession;
 
 namespace Enterprise.RemoteDesktopServices.Client.Tests
 {
     public class PluginJobTests
     {
-        static T Read<T>(byte[] xml) => (T)new XmlSerializer(typeof(T)).Deserialize(new MemoryStream(xml));
-
         static string TempPath(string name) => Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), name);
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Xml.Serialization;
 using Enterprise.RemoteDesktopServices;
 using Enterprise.RemoteDesktopServices.Client;
 using RdpClientHost;
@@ -38,6 +39,8 @@ namespace Enterprise.RemoteDesktopServices.Client.Tests
         }
 
         public EnterpriseChannel Plugin { get; }
+
+        public static T Read<T>(byte[] xml) => (T)new XmlSerializer(typeof(T)).Deserialize(new MemoryStream(xml));
 
         public void Send(byte[] frame) => channel.Receive(frame);
 

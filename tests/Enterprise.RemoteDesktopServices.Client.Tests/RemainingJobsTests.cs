@@ -7,10 +7,10 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Xml.Serialization;
 using Enterprise.RemoteDesktopServices.MessageElements;
 using TalmeRo.Interop.DataObjects;
 using Xunit;
+using static Enterprise.RemoteDesktopServices.Client.Tests.PluginSession;
 
 // The tests share one plug-in and its channels, and dialogs are found by their forms: one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -32,8 +32,6 @@ namespace Enterprise.RemoteDesktopServices.Client.Tests
         /// </summary>
         [ModuleInitializer]
         internal static void StepDebugPipesAside() => Environment.SetEnvironmentVariable("DAT_IS_TESTING", "true");
-
-        static T Read<T>(byte[] xml) => (T)new XmlSerializer(typeof(T)).Deserialize(new MemoryStream(xml));
 
         static Form[] Forms() => Application.OpenForms.Cast<Form>().ToArray();
 
