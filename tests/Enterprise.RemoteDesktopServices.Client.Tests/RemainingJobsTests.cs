@@ -105,10 +105,7 @@ namespace Enterprise.RemoteDesktopServices.Client.Tests
         public void SystemToSystemTrustPostsTheTokenThroughTheBrowser()
         {
             using var session = new PluginSession();
-            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var port = new JALMERIX.OpenIDConnect.Login.NetworkHelper().GetAvailablePort();
             using var listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{port}/trust/");
             listener.Start();
