@@ -21,12 +21,7 @@ namespace Enterprise.RemoteDesktopServices.Client.Tests
     public sealed class OidcLoginJobTests : IDisposable
     {
         readonly IdentityProvider.IdentityProviderProcess identityProvider = new IdentityProvider.IdentityProviderProcess("--public-clients plugin");
-        readonly string authority;
-
-        public OidcLoginJobTests()
-        {
-            authority = identityProvider.HttpAuthority;
-        }
+        string authority => identityProvider.HttpAuthority;
 
         public void Dispose() => identityProvider.Dispose();
 
