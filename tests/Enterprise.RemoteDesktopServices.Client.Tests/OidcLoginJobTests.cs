@@ -1,9 +1,9 @@
 using System;
 using System.Diagnostics;
+using System.IdentityModel.Tokens.Jwt;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -32,12 +32,7 @@ namespace Enterprise.RemoteDesktopServices.Client.Tests
             return (OIDCLoginResponseMessage)session.Request<OIDCLoginRequestMessage, OIDCLoginResponseMessage>("OIDC", request);
         }
 
-        static string Claim(string jwt, string name)
-        {
-            var payload = jwt.Split('.')[1].Replace('-', '+').Replace('_', '/');
-            var json = Encoding.UTF8.GetString(Convert.FromBase64String(payload.PadRight(payload.Length + (4 - payload.Length % 4) % 4, '=')));
-            return Regex.Match(json, $"\"{name}\":\"([^\"]*)\"").Groups[1].Value;
-        }
+        static string Claim(string jwt, string name) => (string)new JwtSecurityToken(jwt).Payload[name];
 
         /// <summary>The plug-in's log lines of browsers launched for that client.</summary>
         static int BrowserLaunches(string clientId)
