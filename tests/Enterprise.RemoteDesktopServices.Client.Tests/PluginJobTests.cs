@@ -97,7 +97,7 @@ namespace Enterprise.RemoteDesktopServices.Client.Tests
         {
             using var session = new PluginSession();
             using var listener = new HttpListener();
-            var url = $"http://127.0.0.1:{new Random().Next(20000, 40000)}/page/";
+            var url = $"http://127.0.0.1:{new JALMERIX.OpenIDConnect.Login.NetworkHelper().GetAvailablePort()}/page/";
             listener.Prefixes.Add(url);
             listener.Start();
             var request = listener.GetContextAsync();
@@ -113,7 +113,7 @@ namespace Enterprise.RemoteDesktopServices.Client.Tests
             var caption = "Job " + Guid.NewGuid().ToString("N");
             session.Send("DESK", new CreateDesktopShortcutMessage(caption, "https://example.invalid/app"));
             var shortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), caption + ".url");
-            Assert.True(SpinWait.SpinUntil(() => File.Exists(marker) && File.Exists(shortcut), 20000));
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(marker) && File.Exists(shortcut) && File.ReadAllText(shortcut).Contains("URL="), 20000));
             Assert.Contains("URL=https://example.invalid/app", File.ReadAllText(shortcut));
             File.Delete(shortcut);
         }
