@@ -157,7 +157,8 @@ namespace TalreVan.GarleRia.Properties
         [DefaultSettingValue("")]
         public Tuple<Version, DateTime> UpgradeAttempted
         {
-            get => (Tuple<Version, DateTime>)this[nameof(UpgradeAttempted)];
+            // An empty value (the default) comes back as null before the converter is asked: no attempt.
+            get => (Tuple<Version, DateTime>)this[nameof(UpgradeAttempted)] ?? Tuple.Create<Version, DateTime>(null, DateTime.MinValue);
             set => this[nameof(UpgradeAttempted)] = value;
         }
 
