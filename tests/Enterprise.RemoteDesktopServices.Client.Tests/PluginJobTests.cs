@@ -69,6 +69,27 @@ namespace Enterprise.RemoteDesktopServices.Client.Tests
         }
 
         [Fact]
+        public void SameNameDocumentsEachGetTheirOwnFile()
+        {
+            using var session = new PluginSession();
+            var name = Guid.NewGuid().ToString("N");
+            var documents = Enumerable.Range(0, 6).Select(i => new OpenFileMessage(name + ".txt", Enumerable.Repeat((byte)i, 1 << 20).ToArray(), false)).ToArray();
+            foreach (var document in documents)
+            {
+                session.Send("OPEN", document);
+            }
+
+            Assert.True(SpinWait.SpinUntil(() => Directory.GetFiles(Path.GetTempPath(), name + "*").Length == documents.Length, 20000));
+            foreach (var document in documents)
+            {
+                object data = null;
+                Assert.True(SpinWait.SpinUntil(() => (data = session.Request<byte[]>("OPFE", document.id.ToByteArray())) != null, 20000));
+                Assert.Equal(document.filedata, data);
+                session.Send(MessageChannel.ConstructMessage("OPDI", document.id.ToByteArray()));
+            }
+        }
+
+        [Fact]
         public void ClientFiles()
         {
             using var session = new PluginSession();

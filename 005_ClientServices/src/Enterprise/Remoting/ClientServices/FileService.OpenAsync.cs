@@ -37,28 +37,28 @@ namespace Enterprise.Remoting.ClientServices
                         filePath = file.FilePath;
                     }
                 }
-            }
 
-            if (filePath == null)
-            {
-                filePath = Path.Combine(Path.GetTempPath(), Path.GetFileName(fileName));
-
-                int index = 0;
-
-                while (File.Exists(filePath))
+                if (filePath == null)
                 {
-                    filePath = Path.Combine(
-                        Path.GetTempPath(),
-                        Path.GetFileNameWithoutExtension(fileName) + "[" + index + "]" + Path.GetExtension(fileName));
+                    filePath = Path.Combine(Path.GetTempPath(), Path.GetFileName(fileName));
 
-                    checked
+                    int index = 0;
+
+                    while (File.Exists(filePath))
                     {
-                        index = index + 1;
-                    }
-                }
+                        filePath = Path.Combine(
+                            Path.GetTempPath(),
+                            Path.GetFileNameWithoutExtension(fileName) + "[" + index + "]" + Path.GetExtension(fileName));
 
-                File.WriteAllBytes(filePath, data);
-                File.SetAttributes(filePath, readOnly == true ? FileAttributes.ReadOnly : FileAttributes.Normal);
+                        checked
+                        {
+                            index = index + 1;
+                        }
+                    }
+
+                    File.WriteAllBytes(filePath, data);
+                    File.SetAttributes(filePath, readOnly == true ? FileAttributes.ReadOnly : FileAttributes.Normal);
+                }
             }
 
             var tempFileLastWriteTime = File.GetLastWriteTime(filePath);
