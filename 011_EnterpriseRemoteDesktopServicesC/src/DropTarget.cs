@@ -2,7 +2,8 @@
  * The OLE drop target of one remote-app window. Files dragged over the window from the user's
  * machine are announced to the server (SDRP on entering, OVER while moving, DRST false on leaving)
  * and, when dropped, sent over every channel of the plug-in: as paths only (DRPL) when every file
- * sits on a local drive the server reaches through drive mapping, else with their contents (DROP).
+ * sits on a local drive and the channel's server answers CKDM that it reaches them through drive
+ * mapping, else with their contents (DROP).
  */
 using System;
 using System.Linq;
@@ -81,15 +82,19 @@ namespace Enterprise.RemoteDesktopServices.Client
                 return 0;
             }
 
-            if (mappable)
+            var message = new DragDropLiteMessage { windowTitleAndHwnd = WindowTitleAndHwnd };
+            message.fileDrop.AddRange(((string[])dataObject.GetData(DataFormats.FileDrop)).Where(System.IO.File.Exists));
+            DragDropMessage contents = null;
+            foreach (EnterpriseChannel channel in WtsPlugin.AllChannels)
             {
-                var message = new DragDropLiteMessage { windowTitleAndHwnd = WindowTitleAndHwnd };
-                message.fileDrop.AddRange(((string[])dataObject.GetData(DataFormats.FileDrop)).Where(System.IO.File.Exists));
-                WtsPlugin.SendAll(MessageChannel.Serialize(EnterpriseChannelMessageTypes.DragDropLite, message));
-            }
-            else
-            {
-                WtsPlugin.SendAll(MessageChannel.Serialize(EnterpriseChannelMessageTypes.DragDrop, DragDropMessage.CreateDragDropMessage(dataObject, UserNotification.NotificationService)));
+                if (mappable && channel.CheckDriveMapping(message))
+                {
+                    channel.SendMessage(EnterpriseChannelMessageTypes.DragDropLite, message);
+                }
+                else
+                {
+                    channel.SendMessage(EnterpriseChannelMessageTypes.DragDrop, contents ??= DragDropMessage.CreateDragDropMessage(dataObject, UserNotification.NotificationService));
+                }
             }
             hasDataToSend = false;
             pdwEffect = DROPEFFECT_COPY;

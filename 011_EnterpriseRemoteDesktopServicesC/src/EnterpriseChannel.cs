@@ -9,6 +9,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Threading;
+using Enterprise.RemoteDesktopServices.MessageElements;
 using TalmeRo.Common;
 using WtsApi32 = Win32.WtsApi32;
 
@@ -59,6 +60,30 @@ namespace Enterprise.RemoteDesktopServices.Client
                 UserNotification.WriteError(id + " Send failed", ex);
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Asks the server (CKDM) whether it reaches the dropped files through drive mapping, waiting
+        /// at most the channel's timeout; once mapping is known to be disabled it is not asked again.
+        /// </summary>
+        public bool CheckDriveMapping(DragDropLiteMessage message)
+        {
+            if (Data.DriveMappingState == DriveMappingState.Disabled)
+            {
+                return false;
+            }
+
+            var answer = SendMessageWithTimeOut<DragDropLiteMessage, DriveMappingResult>(EnterpriseChannelMessageTypes.CheckDriveMapping, Data.TimeoutForCheckDriveMapping, message);
+            if (answer.IsTimeout || answer.IsEmpty)
+            {
+                return false;
+            }
+
+            if (answer.Value == DriveMappingResult.Success || answer.Value == DriveMappingResult.Disabled)
+            {
+                Data.DriveMappingState = answer.Value == DriveMappingResult.Success ? DriveMappingState.Enabled : DriveMappingState.Disabled;
+            }
+            return answer.Value == DriveMappingResult.Success;
         }
 
         void WtsApi32.IWTSVirtualChannelCallback.OnDataReceived(uint cbSize, byte[] pBuffer)

@@ -141,6 +141,29 @@ namespace Enterprise.RemoteDesktopServices.Client.Tests
         }
 
         [Fact]
+        public void DropAsksTheServerAboutDriveMapping()
+        {
+            using var session = new PluginSession();
+            session.Plugin.Data.TimeoutForCheckDriveMapping = TimeSpan.FromSeconds(20);
+            var message = new DragDropLiteMessage { windowTitleAndHwnd = "Document|42" };
+            message.fileDrop.Add(@"C:\Data\a.txt");
+
+            foreach (var (answer, paths) in new[] { (DriveMappingResult.Success, true), (DriveMappingResult.FileDoesNotExist, false), (DriveMappingResult.Disabled, false) })
+            {
+                var asked = Task.Run(() => session.Plugin.CheckDriveMapping(message));
+                var request = session.Next("CKDM");
+                Assert.Equal(message.fileDrop, Read<DragDropLiteMessage>(request.Skip(16).ToArray()).fileDrop);
+                session.Send(MessageChannel.Serialize("RTRN", new Guid(request.Take(16).ToArray()), answer));
+                Assert.Equal(paths, asked.Result);
+            }
+
+            // Known to be disabled: not asked again, so no wait for an answer.
+            var later = Task.Run(() => session.Plugin.CheckDriveMapping(message));
+            Assert.True(later.Wait(TimeSpan.FromSeconds(5)));
+            Assert.False(later.Result);
+        }
+
+        [Fact]
         public void UrlGoesToTheServerAndItsRefusalComesBack()
         {
             using var session = new PluginSession();
