@@ -50,8 +50,8 @@ namespace Enterprise.RemoteDesktopServices.Client.Tests
             Assert.Equal(true, session.Request<bool>("OPSU"));
 
             var message = new OpenFileMessage(Guid.NewGuid() + ".txt", Encoding.ASCII.GetBytes("server"), false, true) { id = Guid.NewGuid() };
-            // Mono 6.8's shell open of a document fails, so OFWR's reply waits behind an error box
-            // here (README, Windows only); the file and its tracking are in place before that.
+            // Mono 6.8's shell open of a document fails, so OFWR answers false here (README, Windows
+            // only); the file and its tracking are in place before that.
             session.Send(MessageChannel.Serialize("OFWR", Guid.NewGuid(), message));
             var path = Path.Combine(Path.GetTempPath(), message.filename);
             Assert.True(SpinWait.SpinUntil(() => File.Exists(path), 20000));

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using System.Xml.Serialization;
 using Enterprise.RemoteDesktopServices;
 using Enterprise.RemoteDesktopServices.Client;
@@ -26,6 +28,9 @@ namespace Enterprise.RemoteDesktopServices.Client.Tests
             // The URL handler's pipe server (RDPA) keeps Mono's test host from ending; the code's own
             // test switch leaves it out.
             Enterprise.URLHandler.URLHandlerServiceRegistration.IsRunningUrlAuthenticationTest = true;
+            // Mono 6.8 cannot shell-open a document, and its WinForms crashes when error boxes come up
+            // at once on several handler threads (same-name OPENs): errors are not shown here.
+            typeof(UserNotification).GetProperty("NotificationService", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, new NoErrorBoxes());
             var hostManager = new HostChannelManager();
             ((IWTSPlugin)new RdsWtsPlugin()).Initialize(hostManager);
             return hostManager;
@@ -90,5 +95,16 @@ namespace Enterprise.RemoteDesktopServices.Client.Tests
         }
 
         public void Dispose() => channel.Close();
+
+        sealed class NoErrorBoxes : INotificationService
+        {
+            public void ShowError(IWin32Window owner, string text, string caption)
+            {
+            }
+
+            public void ShowError(IWin32Window owner, string text)
+            {
+            }
+        }
     }
 }
