@@ -79,9 +79,13 @@ namespace Enterprise.RemoteDesktopServices.Client
                 return false;
             }
 
-            if (answer.Value == DriveMappingResult.Success || answer.Value == DriveMappingResult.Disabled)
+            if (answer.Value == DriveMappingResult.Success)
             {
-                Data.DriveMappingState = answer.Value == DriveMappingResult.Success ? DriveMappingState.Enabled : DriveMappingState.Disabled;
+                Data.DriveMappingState = DriveMappingState.Enabled;
+            }
+            else if (answer.Value == DriveMappingResult.Disabled)
+            {
+                Data.DriveMappingState = DriveMappingState.Disabled;
             }
             return answer.Value == DriveMappingResult.Success;
         }
