@@ -40,7 +40,7 @@ namespace TalreVan.TortaZa
 					case "WINZOR":
 						if (application.ApplicationName == null || application.WinzorClientLaunchUrl == null)
 						{
-							UpdateApplicationsDetails().GetAwaiter().GetResult();
+							System.Threading.Tasks.Task.Run(UpdateApplicationsDetails).GetAwaiter().GetResult();
 						}
 						return new WinzorClientRunCommand(application);
 					default:
