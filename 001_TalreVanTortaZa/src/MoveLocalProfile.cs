@@ -36,6 +36,7 @@ public static class MoveLocalProfile
                                 MessageBox.Show("Your configuration file could not be upgraded.",
                                     "TalmeRo Cloud Client",
                                     MessageBoxButton.OK, MessageBoxImage.Warning);
+                                continue;
                             }
                         }
                     }
