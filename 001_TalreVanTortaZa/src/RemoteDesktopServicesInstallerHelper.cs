@@ -217,7 +217,7 @@ namespace TalreVan.TortaZa
             };
 
             using Process process = SystemFunctions.Instance?.StartProcess(startInfo) ?? Process.Start(startInfo);
-            _ = process?.WaitForExit(TimeSpan.FromSeconds(60));
+            process?.WaitForExit();
             if (process == null || process.ExitCode != 0)
             {
                 throw new InvalidOperationException($"Per-user Remote Desktop Services installation/upgrade failed with exit code {process?.ExitCode}");
