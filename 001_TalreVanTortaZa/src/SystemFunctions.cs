@@ -8,6 +8,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows;
 
 namespace TalreVan.TortaZa
@@ -112,7 +113,7 @@ namespace TalreVan.TortaZa
                     {
                         script.Append(',');
                     }
-                    script.Append(ToPowerShellString(args[i]));
+                    script.Append(ToPowerShellString(ToCommandLineArgument(args[i])));
                 }
             }
             return script.ToString();
@@ -121,6 +122,16 @@ namespace TalreVan.TortaZa
         private static string ToPowerShellString(string value)
         {
             return "'" + value.Replace("'", "''") + "'";
+        }
+
+        // Start-Process joins -ArgumentList items with plain spaces, so each item is first put in the
+        // standard Windows command-line form: quoted when empty or holding a space, tab or quote, with
+        // an embedded quote escaped and the backslashes before a quote (or the closing one) doubled.
+        private static string ToCommandLineArgument(string value)
+        {
+            return value.Length > 0 && value.IndexOfAny(new[] { ' ', '\t', '"' }) < 0
+                ? value
+                : "\"" + Regex.Replace(Regex.Replace(value, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"";
         }
     }
 }
