@@ -9,7 +9,7 @@ namespace TalreVan.TortaZa
 {
 	public class AsyncCommand : ICommand
 	{
-		private Cursor defaultCursor;
+		private static Cursor defaultCursor;
 		private readonly ICommand command;
 		private readonly string errorMessage;
 		private readonly TorlaToApplication application;
@@ -24,7 +24,11 @@ namespace TalreVan.TortaZa
 
 		public void Execute(object parameter)
 		{
-			defaultCursor = System.Windows.Input.Mouse.OverrideCursor;
+			// A launch started while another still shows the wait cursor keeps the cursor from before both.
+			if (System.Windows.Input.Mouse.OverrideCursor != System.Windows.Input.Cursors.Wait)
+			{
+				defaultCursor = System.Windows.Input.Mouse.OverrideCursor;
+			}
 
 			System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
 
