@@ -41,7 +41,7 @@ public class ConnectionInfo : INotifyPropertyChanged
     public TraceRoute GetTraceRoute(string hostName)
     {
 
-        traceroutes.GetOrAdd(hostName, (string hostname) =>
+        return traceroutes.GetOrAdd(hostName, (string hostname) =>
         {
             try
             {
@@ -53,8 +53,6 @@ public class ConnectionInfo : INotifyPropertyChanged
                 return new() { Hostname = error };
             }
         });
-
-        return traceroutes[hostName];
     }
 
     public string LogText
