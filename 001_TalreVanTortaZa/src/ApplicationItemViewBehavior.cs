@@ -16,6 +16,7 @@ namespace TalreVan.TortaZa {
 		protected override void OnAttached() {
 			timer = new DispatcherTimer();
 			timer.Tick += (sender, args) => {
+				timer.Stop();
 				SelectElement();
 			};
 
@@ -38,8 +39,10 @@ namespace TalreVan.TortaZa {
 		}
 
 		protected override void OnDetaching() {
+			timer.Stop();
 			AssociatedObject.MouseEnter -= AssociatedObject_MouseEnter;
 			AssociatedObject.MouseLeave -= AssociatedObject_MouseLeave;
+			AssociatedObject.GotKeyboardFocus -= AssociatedObject_GotKeyboardFocus;
 
 			ListBoxItem listBoxItem = FindParentUIElement<ListBoxItem>(AssociatedObject);
 
