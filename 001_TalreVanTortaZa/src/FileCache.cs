@@ -21,8 +21,12 @@ public class FileCache(Environment.SpecialFolder cacheLocation = Environment.Spe
             using (var downloadedFile = source())
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(localFilePath)!);
-                using var localFile = File.Create(localFilePath);
-                downloadedFile.CopyTo(localFile);
+                // Copied beside the cached file first, so a failed download leaves the cached one whole.
+                using (var localFile = File.Create(localFilePath + ".tmp"))
+                {
+                    downloadedFile.CopyTo(localFile);
+                }
+                File.Move(localFilePath + ".tmp", localFilePath, overwrite: true);
             }
         }
         catch (MessageSecurityException)
