@@ -43,13 +43,13 @@ public abstract class CreateShortcutCommand : ICommand
             return existingArguments.Contains(BaseArguments, StringComparison.OrdinalIgnoreCase);
         }
 
-        private string GetSuffixedShortcutPath(string name)
+        private string GetSuffixedShortcutPath(string name, string? ownPath = null)
         {
             var baseName = $"{StartMenuGroup} - {name}";
             for (var count = 1; count < 100; count++)
             {
                 var candidate = Path.Combine(RootPath, baseName + $" ({count}).lnk");
-                if (!File.Exists(candidate))
+                if (!File.Exists(candidate) || string.Equals(candidate, ownPath, StringComparison.OrdinalIgnoreCase))
                     return candidate;
             }
             throw new IOException($"Unable to generate a unique shortcut path for '{baseName}' in '{RootPath}' after 99 attempts.");
@@ -149,8 +149,9 @@ public abstract class CreateShortcutCommand : ICommand
                         continue;
                     }
 
-                    var suffixedPath = GetSuffixedShortcutPath(baseName);
-                    File.Move(oldShortcut, suffixedPath);
+                    var suffixedPath = GetSuffixedShortcutPath(baseName, oldShortcut);
+                    if (!string.Equals(suffixedPath, oldShortcut, StringComparison.OrdinalIgnoreCase))
+                        File.Move(oldShortcut, suffixedPath);
                 }
             }
         }
