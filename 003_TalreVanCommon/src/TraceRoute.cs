@@ -23,7 +23,7 @@ public class TraceRoute
         var hops = new List<Hop>();
         trace.Hops = hops;
 
-        var pinger = new Ping();
+        using var pinger = new Ping();
         for (var i = 1; i < 60; i++)
         {
             var reply = pinger.Send(hostNameOrAddress, 2000, new byte[0], new PingOptions(i, true));
