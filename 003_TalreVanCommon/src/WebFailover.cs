@@ -97,7 +97,7 @@ namespace TalreVan.Common
                             throw doneTask.Exception.InnerException;
                         }
                         LogConnection(completeTask.MyUrl, completeTask.ServiceMethod, completeTask.HttpRequestMethod, completeTask.MyStopwatch.Elapsed, doneTask.Exception?.InnerException);
-                        lastException = doneTask.Exception?.InnerException;
+                        lastException = doneTask.Exception?.InnerException ?? lastException;
                     }
                 }
 
