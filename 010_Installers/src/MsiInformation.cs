@@ -42,13 +42,13 @@ namespace Installers
             parameters.StringData[1] = propertyName;
             view.Execute(parameters);
             dynamic record = view.Fetch();
-            string result = record.StringData(1).ToString();
-            System.Runtime.InteropServices.Marshal.ReleaseComObject(record);
+            string result = record is null ? null : record.StringData(1).ToString();
+            if (record is not null) System.Runtime.InteropServices.Marshal.ReleaseComObject(record);
             System.Runtime.InteropServices.Marshal.ReleaseComObject(parameters);
             System.Runtime.InteropServices.Marshal.ReleaseComObject(view);
             System.Runtime.InteropServices.Marshal.ReleaseComObject(database);
             System.Runtime.InteropServices.Marshal.ReleaseComObject(installer);
-            return result;
+            return result ?? throw new InvalidOperationException($"The package '{path}' has no {propertyName} property.");
         }
     }
 }
