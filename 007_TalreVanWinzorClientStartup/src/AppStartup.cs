@@ -50,9 +50,10 @@ namespace TalreVan.WinzorClientStartup
                     throw new ArgumentNullException(nameof(e));
                 }
 
-                this.options = CommandLine.Parser.Default
-                    .ParseArguments<CommandLineOptions>(e.Args)
-                    .Value.Validate();
+                var parsed = CommandLine.Parser.Default
+                    .ParseArguments<CommandLineOptions>(e.Args);
+                this.options = (parsed.Value ?? throw new ArgumentException(CommandLine.Text.HelpText.AutoBuild(parsed)))
+                    .Validate();
             }
             catch (Exception ex)
             {
