@@ -33,7 +33,13 @@ namespace SelteTor
 
             using (var process = Process.Start(processStartInfo))
             {
-                process?.WaitForExit(60000);
+                if (process != null && !process.WaitForExit(60000))
+                {
+                    return new AppManagerResult(
+                        AppManagerResultStatus.Error,
+                        "Uninstallation did not finish within 60 seconds."
+                    );
+                }
 
                 if (process == null || process.ExitCode != 0)
                 {
