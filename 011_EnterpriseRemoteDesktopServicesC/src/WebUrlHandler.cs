@@ -12,7 +12,11 @@ namespace Enterprise.RemoteDesktopServices.Client
         {
             string url = new StreamReader(messageData, Encoding.UTF8).ReadToEnd();
 
-            this.Handle(url);
+            // Only web pages are opened for the server; a local path or another scheme is not run.
+            if (Uri.TryCreate(url, UriKind.Absolute, out Uri uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
+            {
+                this.Handle(url);
+            }
         }
 
         internal void Handle(string url)

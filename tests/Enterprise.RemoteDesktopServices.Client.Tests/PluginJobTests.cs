@@ -122,6 +122,12 @@ namespace Enterprise.RemoteDesktopServices.Client.Tests
             listener.Prefixes.Add(url);
             listener.Start();
             var request = listener.GetContextAsync();
+            // WURL opens web pages only: a local program sent as the URL is not run.
+            var program = TempPath("program.sh");
+            Directory.CreateDirectory(Path.GetDirectoryName(program));
+            File.WriteAllText(program, $"#!/bin/sh\necho ran > {program}.ran\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + program).WaitForExit();
+            session.Send(MessageChannel.ConstructMessage("WURL", Encoding.UTF8.GetBytes(program)));
             session.Send(MessageChannel.ConstructMessage("WURL", Encoding.UTF8.GetBytes(url)));
             Assert.True(request.Wait(TimeSpan.FromSeconds(20)));
             request.Result.Response.Close();
@@ -136,6 +142,7 @@ namespace Enterprise.RemoteDesktopServices.Client.Tests
             var shortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), caption + ".url");
             Assert.True(SpinWait.SpinUntil(() => File.Exists(marker) && File.Exists(shortcut) && File.ReadAllText(shortcut).Contains("URL="), 20000));
             Assert.Contains("URL=https://example.invalid/app", File.ReadAllText(shortcut));
+            Assert.False(File.Exists(program + ".ran"));
             File.Delete(shortcut);
         }
 
