@@ -484,7 +484,7 @@ namespace Enterprise.URLHandler
                 }
                 else
                 {
-                    builder.AppendFormat(" -{0}:{1}", name, value);
+                    builder.AppendFormat(" -{0}:{1}", name, QuoteArgument(value));
                 }
             }
         }
