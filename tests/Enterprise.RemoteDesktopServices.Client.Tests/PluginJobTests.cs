@@ -175,7 +175,11 @@ namespace Enterprise.RemoteDesktopServices.Client.Tests
             using (UrlAuthenticationMutex.Obtain())
             {
                 Assert.Equal(true, session.Request<bool>("URLA"));
+                // A second holder only opens the existing mutex; releasing it closes its handle alone.
+                UrlAuthenticationMutex.Obtain().Dispose();
+                Assert.Equal(true, session.Request<bool>("URLA"));
             }
+            Assert.Equal(false, session.Request<bool>("URLA"));
 
             session.Send("KEEP", "");
             Assert.Equal(true, session.Request<bool>("CNRL"));

@@ -14,11 +14,14 @@ namespace Enterprise.URLHandler
 
 		public static IDisposable Obtain()
 		{
-			var mutex = new Mutex(true, Name);
+			// Ownership is granted only when this call creates the mutex; an existing one is just
+			// opened, and then only its handle is closed.
+			var mutex = new Mutex(true, Name, out bool owned);
 
 			return new DisposableAction(() =>
 			{
-				mutex.ReleaseMutex();
+				if (owned)
+					mutex.ReleaseMutex();
 				mutex.Dispose();
 			});
 		}
