@@ -81,10 +81,12 @@ namespace Enterprise.RemoteDesktopServices.Client
         {
             try
             {
-                while (true)
+                // One reader for the whole connection, so lines that arrive in one read stay
+                // buffered for the next ReadLineAsync; leaveOpen keeps the pipe open when it is
+                // disposed.
+                using (var sr = new StreamReader(pipeServer, Encoding.UTF8, true, 1024, leaveOpen: true))
                 {
-                    // leaveOpen keeps the pipe open when the per-line reader is disposed.
-                    using (var sr = new StreamReader(pipeServer, Encoding.UTF8, true, 1024, leaveOpen: true))
+                    while (true)
                     {
                         var input = await sr.ReadLineAsync();
                         // A null line means the client closed its end, which ends the read loop.
