@@ -182,7 +182,17 @@ namespace Enterprise.URLHandler
 					finally
 					{
 						// Disconnecting frees the single instance so the loop can wait for the
-						// next client.
+						// next client; it discards what the client has not read yet, so the reply
+						// is drained first.
+						if (pipeService.IsConnected)
+						{
+							try
+							{
+								pipeService.WaitForPipeDrain();
+							}
+							catch (System.IO.IOException)
+							{}
+						}
 						pipeService.Disconnect();
 					}
 				}
