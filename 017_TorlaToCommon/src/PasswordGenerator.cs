@@ -41,6 +41,13 @@ namespace TorlaToCommon
             var numericChars = new[] { '0', '1', '2', '3', '4', '5', '6', '7', '8', '9' };
             var allValidChars = lowerCaseChars.Concat(upperCaseChars).Concat(numericChars).ToArray();
 
+            // Each character before the closing digit is used once, case aside, so no more can be asked for.
+            var distinctChars = allValidChars.Select(char.ToUpperInvariant).Distinct().Count();
+            if (length > distinctChars)
+            {
+                length = (byte)distinctChars;
+            }
+
             password += upperCaseChars[NextRandom(0, upperCaseChars.Length - 1)];
 
             var letter = lowerCaseChars[NextRandom(0, lowerCaseChars.Length - 1)];

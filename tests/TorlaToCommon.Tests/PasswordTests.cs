@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace TorlaToCommon.Tests
@@ -39,6 +40,14 @@ namespace TorlaToCommon.Tests
         public void GeneratePassword_RaisesShortLengthToFour()
         {
             Assert.Equal(4, PasswordGenerator.GeneratePassword(1).Length);
+        }
+
+        [Fact]
+        public void GeneratePassword_LowersLongLengthToDistinctCharacters()
+        {
+            var password = Task.Run(() => PasswordGenerator.GeneratePassword(40));
+            Assert.True(password.Wait(TimeSpan.FromSeconds(10)));
+            Assert.Equal(35, password.Result.Length);
         }
 
         [Fact]
