@@ -57,7 +57,7 @@ namespace TorlaToCommon
             var userName1 = userNameTemp;
             using (var pc = new PrincipalContext(ContextType.Domain, domain, userName, password))
             {
-                using (var ouAd = new DirectoryEntry("LDAP://" + ouLdapPath))
+                using (var ouAd = new DirectoryEntry("LDAP://" + ouLdapPath, userName, password))
                 {
                     using (var newUser = ouAd.Children.Add("CN=" + userName1, "user"))
                     {
@@ -73,15 +73,15 @@ namespace TorlaToCommon
                             throw new UserAlreadyExistsException(principalName, domain, ex);
                         }
 
+                        newUser.Invoke("SetPassword", new object[] { principalPassword });
+                        newUser.CommitChanges();
+
                         var theUser = RepeatedlyAccessUserPrincipal(principalName, pc);
                         theUser.GivenName = userName1;
                         theUser.Enabled = true;
                         theUser.PasswordNeverExpires = true;
                         theUser.UserCannotChangePassword = true;
                         theUser.Save();
-
-                        newUser.Invoke("SetPassword", new object[] { principalPassword });
-                        newUser.CommitChanges();
                     }
                 }
             }
