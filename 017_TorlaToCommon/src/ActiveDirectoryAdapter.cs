@@ -48,7 +48,11 @@ namespace TorlaToCommon
 
         public void CreateUser(string principalName, string principalPassword, string ouLdapPath, string domain, string userName, string password)
         {
-            
+            if (principalName?.IndexOf('@') < 0)
+            {
+                throw new ArgumentException("The principal name has no '@'.", nameof(principalName));
+            }
+
             var userNameTemp = principalName?.Remove(principalName.IndexOf('@'));
             if (userNameTemp == null)
             {
