@@ -42,7 +42,8 @@ namespace TorlaToCommon
         {
             using (var pc = new PrincipalContext(ContextType.Domain, domain, userName, password))
             {
-                return UserPrincipal.FindByIdentity(pc, IdentityType.UserPrincipalName, principalName) != null;
+                using var user = UserPrincipal.FindByIdentity(pc, IdentityType.UserPrincipalName, principalName);
+                return user != null;
             }
         }
 
@@ -80,7 +81,7 @@ namespace TorlaToCommon
                         newUser.Invoke("SetPassword", new object[] { principalPassword });
                         newUser.CommitChanges();
 
-                        var theUser = RepeatedlyAccessUserPrincipal(principalName, pc);
+                        using var theUser = RepeatedlyAccessUserPrincipal(principalName, pc);
                         theUser.GivenName = userName1;
                         theUser.Enabled = true;
                         theUser.PasswordNeverExpires = true;
@@ -95,7 +96,7 @@ namespace TorlaToCommon
         {
             using (var pc = new PrincipalContext(ContextType.Domain, domain, userName, password))
             {
-                var user = UserPrincipal.FindByIdentity(pc, IdentityType.UserPrincipalName, principalName);
+                using var user = UserPrincipal.FindByIdentity(pc, IdentityType.UserPrincipalName, principalName);
                 user?.Delete();
             }
         }
@@ -104,7 +105,7 @@ namespace TorlaToCommon
         {
             using (var pc = new PrincipalContext(ContextType.Domain, domain, userName, password))
             {
-                var user = UserPrincipal.FindByIdentity(pc, IdentityType.UserPrincipalName, principalName);
+                using var user = UserPrincipal.FindByIdentity(pc, IdentityType.UserPrincipalName, principalName);
                 if (user == null)
                 {
                     throw new UserPrincipalNotFoundException(principalName, domain);
@@ -127,7 +128,7 @@ namespace TorlaToCommon
         {
             using (var prcontext = new PrincipalContext(ContextType.Domain, domain, userName, password))
             {
-                var user = UserPrincipal.FindByIdentity(prcontext, IdentityType.UserPrincipalName, principalName);
+                using var user = UserPrincipal.FindByIdentity(prcontext, IdentityType.UserPrincipalName, principalName);
                 if (user == null)
                 {
                     throw new UserPrincipalNotFoundException(principalName, domain);
@@ -151,7 +152,7 @@ namespace TorlaToCommon
 
             using (var prcontext = new PrincipalContext(ContextType.Domain, domain, userName, password))
             {
-                var user = UserPrincipal.FindByIdentity(prcontext, IdentityType.UserPrincipalName, principalName);
+                using var user = UserPrincipal.FindByIdentity(prcontext, IdentityType.UserPrincipalName, principalName);
                 if (user == null)
                 {
                     throw new UserPrincipalNotFoundException(principalName, domain);
