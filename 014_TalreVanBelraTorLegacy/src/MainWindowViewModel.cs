@@ -369,7 +369,17 @@ namespace TalreVan.BelraTorLegacy
 
                 if (logUpgradeFailureToServer)
                 {
-                    new Task(async () => await this.LogUpdateFailure()).Start();
+                    new Task(async () =>
+                    {
+                        try
+                        {
+                            await this.LogUpdateFailure();
+                        }
+                        catch (Exception ex)
+                        {
+                            ConnectionInfo.Instance.Log("Upgrade failure report upload failed: " + ex.GetUserFriendlyErrorMessage());
+                        }
+                    }).Start();
                 }
             }
 
