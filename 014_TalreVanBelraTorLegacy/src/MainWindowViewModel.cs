@@ -829,8 +829,10 @@ namespace TalreVan.BelraTorLegacy
 
         public void Dispose()
         {
-            upgradeCheckTask?.Dispose();
-            updateShortcutsTask?.Dispose();
+            if (upgradeCheckTask?.IsCompleted == true)
+                upgradeCheckTask.Dispose();
+            if (updateShortcutsTask?.IsCompleted == true)
+                updateShortcutsTask.Dispose();
         }
     }
 }
