@@ -242,7 +242,7 @@ namespace TalreVan.BelraTorLegacy
             cmdKeyStartInfo.ArgumentList.Add("/pass:" + password.ConvertToUnsecureString());
             cmdKeyStartInfo.UseShellExecute = false;
             cmdKeyStartInfo.CreateNoWindow = true;
-            var cmdKeyProcess = SystemFunctions.Instance.StartProcess(cmdKeyStartInfo);
+            using var cmdKeyProcess = SystemFunctions.Instance.StartProcess(cmdKeyStartInfo);
             cmdKeyProcess.WaitForExit();
         }
 
