@@ -22,7 +22,7 @@ namespace TalreVan.GarleRia
         /// <returns></returns>
         public virtual RdpApplicationRunCommand GetRdpApplicationRunCommand(ITorlaToTokenBasedAccessProvider accessProvider, IFileEncrypt fileEncrypt, TorlaToApplication application, Version wcaVersion, ITorlaToSecurityProvider torlaToSecurityProvider = null, ITLSInfoService tlsInfoService = null)
         {
-            return new RdpApplicationRunCommand(accessProvider, fileEncrypt, application, wcaVersion, null, null);
+            return new RdpApplicationRunCommand(accessProvider, fileEncrypt, application, wcaVersion, torlaToSecurityProvider, tlsInfoService);
         }
         
         /// <summary>
