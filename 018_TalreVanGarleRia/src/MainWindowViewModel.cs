@@ -384,7 +384,17 @@ namespace TalreVan.GarleRia
 
                 if (logUpgradeFailureToServer)
                 {
-                    Task upgradeFailureLogTask = new Task(async () => await LogUpdateFailure());
+                    Task upgradeFailureLogTask = new Task(async () =>
+                    {
+                        try
+                        {
+                            await LogUpdateFailure();
+                        }
+                        catch (Exception ex)
+                        {
+                            ConnectionInfo.Instance.Log("Upgrade failure report upload failed: " + ex.GetUserFriendlyErrorMessage());
+                        }
+                    });
                     upgradeFailureLogTask.Start();
                 }
             }
