@@ -806,7 +806,10 @@ namespace TalreVan.GarleRia
                 Settings.Default.LastShortcutCheck = DateTime.UtcNow.Ticks;
                 Settings.Default.Save();
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                ConnectionInfo.Instance.Log("Shortcut update failed: " + ex.GetUserFriendlyErrorMessage());
+            }
         }
 
         private void OnPropertyChanged(string propertyName)
