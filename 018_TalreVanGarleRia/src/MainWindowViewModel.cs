@@ -831,7 +831,10 @@ namespace TalreVan.GarleRia
         public event PropertyChangedEventHandler PropertyChanged;
         public void Dispose()
         {
-            upgradeCheckTask?.Dispose();
+            if (upgradeCheckTask?.IsCompleted == true)
+            {
+                upgradeCheckTask.Dispose();
+            }
         }
     }
 }
