@@ -41,6 +41,12 @@ internal abstract class OidcLoginProvider : IOidcLoginProvider, IDisposable
 
     public OIDCLoginResponseMessage PerformLogin(OIDCLoginRequestMessage.LoginPrompt loginPrompt)
     {
+        if (cancellationTokenSource.IsCancellationRequested)
+        {
+            // A cancelled login leaves its source cancelled; this login gets a new one.
+            cancellationTokenSource = new CancellationTokenSource();
+        }
+
         try
         {
             string domainHint = string.Empty;
