@@ -139,7 +139,7 @@ namespace TalreVan.GarleRia
             {
                 var tokenInfo = await mainVm.AccessProvider.GetInfo();
 
-                Console.WriteLine("LOGIN SUCCESS " + tokenInfo.AuthenticatedUserFullName);
+                Console.WriteLine("LOGIN SUCCESS " + tokenInfo?.AuthenticatedUserFullName);
 
                 if (tokenInfo?.Applications != null)
                 {
