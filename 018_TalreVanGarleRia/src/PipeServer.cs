@@ -26,7 +26,7 @@ internal class PipeServer
                 PipeSecurity pipeSecurity = new PipeSecurity();
                 pipeSecurity.AddAccessRule(pipeAccessRule);
 
-                CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromMinutes(5));
+                using CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromMinutes(5));
                 using (var server = NamedPipeServerStreamAcl.Create(
                     serverName,
                     PipeDirection.Out,
