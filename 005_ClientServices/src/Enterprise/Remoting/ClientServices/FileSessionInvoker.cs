@@ -20,8 +20,10 @@ namespace Enterprise.Remoting.ClientServices
 
             if (this.process != null)
             {
-                this.process.EnableRaisingEvents = true;
+                // The handler goes on first: enabling the event for a process that has already
+                // exited raises Exited at once.
                 this.process.Exited += this.Process_Exited;
+                this.process.EnableRaisingEvents = true;
             }
 
             return this.process;
