@@ -267,10 +267,14 @@ namespace Enterprise.RemoteDesktopServices
 
 		public void CancelAllCancellationTokenSources()
 		{
-			foreach (var source in cancellationTokenSources.Values)
+			foreach (var requestId in cancellationTokenSources.Keys)
 			{
-				source?.Cancel();
-				source?.Dispose();
+				// Removed as well, so a later lookup finds no disposed source.
+				if (cancellationTokenSources.TryRemove(requestId, out var source))
+				{
+					source?.Cancel();
+					source?.Dispose();
+				}
 			}
 		}
 
