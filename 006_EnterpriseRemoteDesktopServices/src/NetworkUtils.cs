@@ -50,6 +50,13 @@ namespace Enterprise.RemoteDesktopServices
 			{
 				tcpTablePtr = Marshal.AllocHGlobal(bufferSize);
 				uint result = GetExtendedTcpTableImplementation(tcpTablePtr, ref bufferSize, true, AddressFamily.InterNetwork, TcpTableType.TCP_TABLE_OWNER_PID_ALL);
+				// ERROR_INSUFFICIENT_BUFFER: connections opened since the sizing call; bufferSize now holds the new size.
+				while (result == 122)
+				{
+					Marshal.FreeHGlobal(tcpTablePtr);
+					tcpTablePtr = Marshal.AllocHGlobal(bufferSize);
+					result = GetExtendedTcpTableImplementation(tcpTablePtr, ref bufferSize, true, AddressFamily.InterNetwork, TcpTableType.TCP_TABLE_OWNER_PID_ALL);
+				}
 
 				if (result != 0)
 					throw new Win32Exception((int)result);
