@@ -47,6 +47,7 @@ namespace Enterprise.RemoteDesktopServices.Client
 				if (result == NativeMethods.ERROR_SUCCESS)
 				{
 					var clientDomain = Marshal.PtrToStructure(domainControllerInfoPtr, typeof(NativeMethods.DomainControllerInfo));
+					NativeMethods.NetApiBufferFree(domainControllerInfoPtr);
 
 					return clientInfo.ClientName + "." + ((NativeMethods.DomainControllerInfo)clientDomain).DomainName;
 				}
@@ -73,7 +74,7 @@ namespace Enterprise.RemoteDesktopServices.Client
 				out IntPtr domainControllerInfo);
 
 			[DllImport("Netapi32.dll", SetLastError = false)]
-			private static extern int NetApiBufferFree(
+			internal static extern int NetApiBufferFree(
 				[In] IntPtr buffer);
 
 			[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]

@@ -38,14 +38,18 @@ namespace Enterprise.RemoteDesktopServices.Client
                 notificationHook(utc, message, null);
             }
 
-            logBuffer.Enqueue((utc, message, null));
-            if (logBufferRemaining <= 0)
+            // Under a lock, so two threads can't both count down and leave the buffer over 20.
+            lock (logBuffer)
             {
-                logBuffer.TryDequeue(out _);
-            }
-            else
-            {
-                logBufferRemaining -= 1;
+                logBuffer.Enqueue((utc, message, null));
+                if (logBufferRemaining <= 0)
+                {
+                    logBuffer.TryDequeue(out _);
+                }
+                else
+                {
+                    logBufferRemaining -= 1;
+                }
             }
 
         }
@@ -60,14 +64,18 @@ namespace Enterprise.RemoteDesktopServices.Client
                 notificationHook(utc, message, ex);
             }
 
-            logBuffer.Enqueue((utc, message, ex));
-            if (logBufferRemaining <= 0)
+            // Under a lock, so two threads can't both count down and leave the buffer over 20.
+            lock (logBuffer)
             {
-                logBuffer.TryDequeue(out _);
-            }
-            else
-            {
-                logBufferRemaining -= 1;
+                logBuffer.Enqueue((utc, message, ex));
+                if (logBufferRemaining <= 0)
+                {
+                    logBuffer.TryDequeue(out _);
+                }
+                else
+                {
+                    logBufferRemaining -= 1;
+                }
             }
         }
 

@@ -66,6 +66,7 @@ namespace Enterprise.RemoteDesktopServices.Client
 
                 // Handlers are registered before Entry is assigned; if registration throws, this
                 // call never assigns Entry and the catch reports the failure.
+                DoBeforeInitializingMessageHandlers();
                 InitializeMessageDispatcher();
                 UserNotification.WriteLog(nameof(PluginInitializer), "MessageDispatcher has been initialized");
 

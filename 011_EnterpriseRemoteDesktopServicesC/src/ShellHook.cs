@@ -171,7 +171,7 @@ namespace Enterprise.RemoteDesktopServices.Client
 
                         if (target.CheckIfCaptionIsChanged(out var targetWindowCaption, out var targetWindowCaptionFromLastTime))
                         {
-                            UserNotification.WriteLog(nameof(ShellHook), $"Shell caption changes on {HookCodes.GetName(nCode)}: [{wParam}] - [{targetWindowCaptionFromLastTime}] ( FROM [{targetWindowCaption}] )");
+                            UserNotification.WriteLog(nameof(ShellHook), $"Shell caption changes on {HookCodes.GetName(nCode)}: [{wParam}] - [{targetWindowCaption}] ( FROM [{targetWindowCaptionFromLastTime}] )");
                         }
                     }
                     else

@@ -124,7 +124,7 @@ namespace Enterprise.RemoteDesktopServices.Client
             public DialogResult Show(IWin32Window owner, string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon)
             {
                 // The box is modal to owner when one is given.
-                return MessageBox.Show(owner, text, caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return MessageBox.Show(owner, text, caption, buttons, icon);
             }
         }
     }
