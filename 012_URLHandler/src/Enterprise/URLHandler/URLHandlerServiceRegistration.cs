@@ -54,11 +54,11 @@ namespace Enterprise.URLHandler
 					}
 
 					cancellationTokenSource = new CancellationTokenSource();
-					// The task is not kept; the method runs synchronously up to its first pending
-					// await, so the pipe exists and the start handler has run, inside the lock,
-					// before this returns.
-					StartServerAsync(service, serviceStartEventHandler, cancellationTokenSource.Token);
-					IsRemotingServerRegistered = true;
+					// The method runs synchronously up to its first pending await, so the pipe
+					// exists and the start handler has run, inside the lock, before this returns;
+					// a pipe that could not be made has already faulted the task.
+					var serverTask = StartServerAsync(service, serviceStartEventHandler, cancellationTokenSource.Token);
+					IsRemotingServerRegistered = !serverTask.IsFaulted;
 				}
 			}
 		}
