@@ -51,9 +51,10 @@ namespace JALMERIX.OpenIDConnect.Login
                 throw new IOException($"File exceeds 10MB limit. Length of File {data.Length}. File {path}");
             }
 
+            // Protected before the file is opened, as opening it truncates the stored data.
+            var bytes = ProtectedData.Protect(data, optionalEntropy: null, scope: DataProtectionScope.CurrentUser);
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             using var fileStream = new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
-            var bytes = ProtectedData.Protect(data, optionalEntropy: null, scope: DataProtectionScope.CurrentUser);
             fileStream.Write(bytes, 0, bytes.Length);
         }
 
@@ -65,13 +66,13 @@ namespace JALMERIX.OpenIDConnect.Login
                 throw new IOException($"File exceeds 10MB limit. Length of File {data.Length}. File {path}");
             }
 
+            var bytes = ProtectedData.Protect(data, optionalEntropy: null, scope: DataProtectionScope.CurrentUser);
             using var fileStream = await Task.Run(() =>
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(path)!);
                 return new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
             });
 
-            var bytes = ProtectedData.Protect(data, optionalEntropy: null, scope: DataProtectionScope.CurrentUser);
             await fileStream.WriteAsync(bytes.AsMemory(0, bytes.Length));
         }
     }
