@@ -513,12 +513,13 @@ namespace Enterprise.URLHandler
                     Directory.GetFiles(@"\\.\pipe\", URLHandlerServiceRegistration.HandlerPrefix + "_*")
                              .ToList()
                              .Select(namedPipe => namedPipe.Substring(namedPipe.IndexOf('_') + 1))
-                             .Select(processId => Process.GetProcessById(Int32.Parse(processId))).ToList();
+                             .Select(processId => { try { return Process.GetProcessById(Int32.Parse(processId)); } catch (ArgumentException) { return null; } }).ToList();
 
                 int currentProcessSessionId = Process.GetCurrentProcess().SessionId;
                 foreach (var process in ediHandlerProcesses)
                 {
-                    if (process.SessionId == currentProcessSessionId)
+                    // null: the process ended after its pipe was listed.
+                    if (process?.SessionId == currentProcessSessionId)
                     {
                         yield return GetUrlHandlerService(process.Id);
                     }
@@ -544,7 +545,10 @@ namespace Enterprise.URLHandler
             if (authKey != null)
             {
                 string name = string.Format("EnterpriseUrlHandled:{0}", authKey);
-                new EventWaitHandle(false, EventResetMode.ManualReset, name).Set();
+                using (var handled = new EventWaitHandle(false, EventResetMode.ManualReset, name))
+                {
+                    handled.Set();
+                }
             }
         }
     }
