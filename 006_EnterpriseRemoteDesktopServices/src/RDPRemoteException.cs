@@ -15,8 +15,21 @@ namespace Enterprise.RemoteDesktopServices
 		{
 		}
 
-		private RDPRemoteException(SerializationInfo serializationInfo, StreamingContext streamingContext) : this()
+		private RDPRemoteException(SerializationInfo serializationInfo, StreamingContext streamingContext) : base(serializationInfo, streamingContext)
 		{
+			RemoteExceptionType = serializationInfo.GetString(nameof(RemoteExceptionType));
+			RemoteExceptionMessage = serializationInfo.GetString(nameof(RemoteExceptionMessage));
+			RemoteExceptionStackTrace = serializationInfo.GetString(nameof(RemoteExceptionStackTrace));
+			RemoteExceptionToString = serializationInfo.GetString(nameof(RemoteExceptionToString));
+		}
+
+		public override void GetObjectData(SerializationInfo info, StreamingContext context)
+		{
+			base.GetObjectData(info, context);
+			info.AddValue(nameof(RemoteExceptionType), RemoteExceptionType);
+			info.AddValue(nameof(RemoteExceptionMessage), RemoteExceptionMessage);
+			info.AddValue(nameof(RemoteExceptionStackTrace), RemoteExceptionStackTrace);
+			info.AddValue(nameof(RemoteExceptionToString), RemoteExceptionToString);
 		}
 
 		public RDPRemoteException(string remoteExceptionType, string remoteExceptionMessage) : this()
