@@ -108,9 +108,11 @@ namespace Enterprise.RemoteDesktopServices.Client
                 ((PipeServerLogService)UserNotification.LogService).HookNotificationService(notificationHook);
                 try
                 {
-                    while (true)
+                    while (pipeServer.IsConnected)
                     {
-                        await blockMe.WaitAsync();
+                        // The wait ends every half second, so a client that has gone ends the
+                        // loop even when no entry is logged.
+                        await blockMe.WaitAsync(500);
                         // Each release matches one enqueue, so an empty queue is skipped instead
                         // of ending the loop.
                         if (!pipeActions.TryDequeue(out var pipeAction))
