@@ -271,7 +271,7 @@ namespace TalreVan.Common
                                         return default;
                                     }
 
-                                    return System.Text.Json.JsonSerializer.Deserialize<T>(strResult, (System.Text.Json.JsonSerializerOptions)null);
+                                    return System.Text.Json.JsonSerializer.Deserialize<T>(strResult);
                                 }
                                 finally
                                 {
@@ -301,7 +301,7 @@ namespace TalreVan.Common
                                         ThrowHttpException(response.StatusCode, strResult.Trim('"'));
                                         try
                                         {
-                                            return System.Text.Json.JsonSerializer.Deserialize<T>(strResult, (System.Text.Json.JsonSerializerOptions)null);
+                                            return System.Text.Json.JsonSerializer.Deserialize<T>(strResult);
                                         }
                                         catch (System.Text.Json.JsonException)
                                         {
@@ -342,7 +342,7 @@ namespace TalreVan.Common
                 var authority = new System.Uri(url).Authority;
                 if (WebFailoverGlobals.LastLbCookieValuesByAuthority.TryGetValue(authority, out var value))
                 {
-                    client.DefaultRequestHeaders.TryAddWithoutValidation("Cookie", $"WCACFE={value}");
+                    client.DefaultRequestHeaders.TryAddWithoutValidation("Cookie", $"{WebFailoverGlobals.LoadBalancerCookieName}={value}");
                 }
             }
             catch (System.Exception ex)
@@ -361,7 +361,7 @@ namespace TalreVan.Common
                 }
 
                 var authority = new System.Uri(url).Authority;
-                var cookieName = "WCACFE=";
+                var cookieName = WebFailoverGlobals.LoadBalancerCookieName + "=";
                 foreach (var cookie in cookies)
                 {
                     if (cookie.StartsWith(cookieName, System.StringComparison.OrdinalIgnoreCase))
