@@ -54,20 +54,19 @@ namespace TorlaToCommon
                 throw new ArgumentException("The principal name has no '@'.", nameof(principalName));
             }
 
-            var userNameTemp = principalName?.Remove(principalName.IndexOf('@'));
-            if (userNameTemp == null)
+            var accountName = principalName?.Remove(principalName.IndexOf('@'));
+            if (accountName == null)
             {
                 throw new ArgumentNullException(nameof(principalName));
             }
-            var userName1 = userNameTemp;
             using (var pc = new PrincipalContext(ContextType.Domain, domain, userName, password))
             {
                 using (var ouAd = new DirectoryEntry("LDAP://" + ouLdapPath, userName, password))
                 {
-                    using (var newUser = ouAd.Children.Add("CN=" + userName1, "user"))
+                    using (var newUser = ouAd.Children.Add("CN=" + accountName, "user"))
                     {
-                        newUser.Properties["sAMAccountName"].Value = samAccountNameFinder.FindSamAccountName(userName1, domain, userName, password);
-                        newUser.Properties["displayName"].Value = userName1;
+                        newUser.Properties["sAMAccountName"].Value = samAccountNameFinder.FindSamAccountName(accountName, domain, userName, password);
+                        newUser.Properties["displayName"].Value = accountName;
                         newUser.Properties["UserPrincipalName"].Value = principalName;
                         try
                         {
@@ -82,7 +81,7 @@ namespace TorlaToCommon
                         newUser.CommitChanges();
 
                         using var theUser = RepeatedlyAccessUserPrincipal(principalName, pc);
-                        theUser.GivenName = userName1;
+                        theUser.GivenName = accountName;
                         theUser.Enabled = true;
                         theUser.PasswordNeverExpires = true;
                         theUser.UserCannotChangePassword = true;

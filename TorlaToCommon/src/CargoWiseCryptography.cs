@@ -93,17 +93,17 @@ namespace TorlaToCommon
         /// <returns>An array representing the the encrypted form of the <paramref name="dataToEncrypt"/>.</returns>
         private static byte[] Encrypt(byte[] key, byte[] cargoWiseIv, byte[] dataToEncrypt)
         {
-            using (var rijCryptoAAA = new RijndaelManaged())
+            using (var rijndael = new RijndaelManaged())
             {
-                var encryptor = rijCryptoAAA.CreateEncryptor(key, cargoWiseIv);
+                var encryptor = rijndael.CreateEncryptor(key, cargoWiseIv);
 
-                using (var msDecrypt = new MemoryStream())
+                using (var msEncrypt = new MemoryStream())
                 {
-                    using (var csDecrypt = new CryptoStream(msDecrypt, encryptor, CryptoStreamMode.Write))
+                    using (var csEncrypt = new CryptoStream(msEncrypt, encryptor, CryptoStreamMode.Write))
                     {
-                        csDecrypt.Write(dataToEncrypt, 0, dataToEncrypt.Length);
-                        csDecrypt.FlushFinalBlock();
-                        return msDecrypt.ToArray();
+                        csEncrypt.Write(dataToEncrypt, 0, dataToEncrypt.Length);
+                        csEncrypt.FlushFinalBlock();
+                        return msEncrypt.ToArray();
                     }
                 }
             }
@@ -189,9 +189,9 @@ namespace TorlaToCommon
             if (!string.IsNullOrEmpty(encryptedPassword))
             {
                 var encryptedData = Convert.FromBase64String(encryptedPassword);
-                var decrementedDatasize = Decrypt(key, cargoWiseIv, encryptedData, out var decryptedData);
+                var decryptedDataSize = Decrypt(key, cargoWiseIv, encryptedData, out var decryptedData);
 
-                decryptedPassword = Encoding.Unicode.GetString(decryptedData, 0, decrementedDatasize);
+                decryptedPassword = Encoding.Unicode.GetString(decryptedData, 0, decryptedDataSize);
             }
 
             return decryptedPassword;

@@ -153,14 +153,14 @@ namespace TorlaToCommon
             }
 
             var current = text;
-            var sb = "R3t";
-            if (text.IndexOf(sb, StringComparison.OrdinalIgnoreCase) >= 0)
+            var prefix = "R3t";
+            if (text.IndexOf(prefix, StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                sb = "M6q";
+                prefix = "M6q";
 
-                if (text.IndexOf(sb, StringComparison.OrdinalIgnoreCase) >= 0)
+                if (text.IndexOf(prefix, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
-                    sb = "U7y";
+                    prefix = "U7y";
                 }
             }
 
@@ -170,7 +170,7 @@ namespace TorlaToCommon
             {
                 var tmp = "xxxxxxxx-xxxx-xxxx-xxxx-xxxxxxxxxxxx".ToLowerInvariant().Replace("-", string.Empty).Substring(5, 16);
                 var result = new CargoWiseCryptography(encryptionKey, cargoWiseIv: Encoding.ASCII.GetBytes(tmp)).Encrypt("Q4w" + current);
-                result = sb
+                result = prefix
                          + result.Replace("=", string.Empty)
                              .Replace("/", string.Empty)
                              .Replace("+", string.Empty)
