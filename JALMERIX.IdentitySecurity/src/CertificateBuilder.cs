@@ -40,7 +40,6 @@ public static class CertificateBuilder
     public static string ToPem(this X509Certificate2 cert)
     {
         var content = DotNetUtilities.FromX509Certificate(cert);
-        var result = RSAKeyProvider.WritePem(content);
-        return result;
+        return RSAKeyProvider.WritePem(content);
     }
 }

@@ -30,11 +30,10 @@ public static class JwtSecurity
 
         var signingCredentials = new SigningCredentials(key: GetSigningKey(privateKey), algorithm: SecurityAlgorithms.RsaSha256);
         var header = new JwtHeader(signingCredentials);
-        var jwt = new JwtSecurityToken(
+        return new JwtSecurityToken(
             header: header,
             payload: payload
             );
-        return jwt;
     }
 
     public static SecurityToken VerifySignedJwt(RSA rsa, string token)
@@ -83,14 +82,13 @@ public static class JwtSecurity
 
     private static RsaSecurityKey GetSigningKey(RSA rsa)
     {
-        var rsaProvider = new CryptoProviderFactory()
+        var cryptoProviderFactory = new CryptoProviderFactory()
         {
             CacheSignatureProviders = false
         };
-        var signingKey = new RsaSecurityKey(rsa)
+        return new RsaSecurityKey(rsa)
         {
-            CryptoProviderFactory = rsaProvider
+            CryptoProviderFactory = cryptoProviderFactory
         };
-        return signingKey;
     }
 }

@@ -12,18 +12,18 @@ public static class RSAKeyProvider
 {
     public static RSA? ImportPrivateKey(string pem)
     {
-        var obj = ReadPem(pem);
+        var pemObject = ReadPem(pem);
         var rsa = RSA.Create();
         rsa.KeySize = 2048;
 
-        if (obj is AsymmetricCipherKeyPair pair)
+        if (pemObject is AsymmetricCipherKeyPair pair)
         {
             var parameters = DotNetUtilities.ToRSAParameters(pair.Private as RsaPrivateCrtKeyParameters);
             rsa.ImportParameters(parameters);
             return rsa;
         }
 
-        if (obj is RsaPrivateCrtKeyParameters keyParameters)
+        if (pemObject is RsaPrivateCrtKeyParameters keyParameters)
         {
             var parameters = DotNetUtilities.ToRSAParameters(keyParameters);
             rsa.ImportParameters(parameters);
@@ -35,23 +35,23 @@ public static class RSAKeyProvider
 
     public static RSA? ImportPublicKey(string pem)
     {
-        var obj = ReadPem(pem);
+        var pemObject = ReadPem(pem);
         var rsa = RSA.Create();
         rsa.KeySize = 2048;
-        if (obj is AsymmetricCipherKeyPair pair)
+        if (pemObject is AsymmetricCipherKeyPair pair)
         {
             var parameters = DotNetUtilities.ToRSAParameters(pair.Public as RsaKeyParameters);
             rsa.ImportParameters(parameters);
             return rsa;
         }
-        if (obj is RsaPrivateCrtKeyParameters privateKey)
+        if (pemObject is RsaPrivateCrtKeyParameters privateKey)
         {
             var publicKey = new RsaKeyParameters(isPrivate: false, modulus: privateKey.Modulus, exponent: privateKey.PublicExponent);
             var parameters = DotNetUtilities.ToRSAParameters(publicKey);
             rsa.ImportParameters(parameters);
             return rsa;
         }
-        if (obj is RsaKeyParameters keyParameters)
+        if (pemObject is RsaKeyParameters keyParameters)
         {
             var parameters = DotNetUtilities.ToRSAParameters(keyParameters);
             rsa.ImportParameters(parameters);
