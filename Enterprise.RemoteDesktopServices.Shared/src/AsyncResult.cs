@@ -33,7 +33,7 @@ namespace Enterprise.RemoteDesktopServices
 				messageData.Position = messageStartPosition;
 				try
 				{
-					AsyncState = (RDPRemoteException)new XmlSerializer(typeof(RDPRemoteException)).Deserialize(messageData);
+					AsyncState = new XmlSerializer(typeof(RDPRemoteException)).Deserialize(messageData);
 				}
 				catch (Exception newException)
 				{

@@ -43,7 +43,7 @@ namespace Enterprise.RemoteDesktopServices
 			{
 				try
 				{
-					SendCallbackMessage("RTRN", callbackId, message);
+					SendCallbackMessage(EnterpriseChannelMessageTypes.ReturnCallback, callbackId, message);
 				}
 				catch (Exception ex)
 				{
@@ -59,7 +59,7 @@ namespace Enterprise.RemoteDesktopServices
 				RecordMessageHandlerException(exception, "Unhandled exception in message handler");
 				try
 				{
-					Send(Serialize("RTRN", callbackId, exception, (s, ex) => new RDPRemoteException(ex)
+					Send(Serialize(EnterpriseChannelMessageTypes.ReturnCallback, callbackId, exception, (s, ex) => new RDPRemoteException(ex)
 						.SerializeInto(s)));
 				}
 				catch (Exception ex)

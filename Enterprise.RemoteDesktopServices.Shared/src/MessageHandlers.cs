@@ -11,7 +11,7 @@ namespace Enterprise.RemoteDesktopServices
 	{
 		static MessageHandlers()
 		{
-			Register("RTRN", new ReturnCallbackMessageHandler());
+			Register(EnterpriseChannelMessageTypes.ReturnCallback, new ReturnCallbackMessageHandler());
 		}
 
 		public static void HandleMessage(IEnterpriseChannel channel, string messageType, Stream messageData)

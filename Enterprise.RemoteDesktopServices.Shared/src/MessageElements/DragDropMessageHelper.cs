@@ -18,10 +18,7 @@ namespace Enterprise.RemoteDesktopServices.MessageElements
 
 		public static bool HasDataToSend(ZDataObject dataObject)
 		{
-			var size = 0L;
-			var mappable = false;
-
-			return HasDataToSend(dataObject, out size, out mappable);
+			return HasDataToSend(dataObject, out _, out _);
 		}
 
 		public static bool HasDataToSend(ZDataObject dataObject, out long size, out bool mappable)
@@ -59,11 +56,11 @@ namespace Enterprise.RemoteDesktopServices.MessageElements
 		{
 			// Example: C:\Data\a.txt passes, while \\server\share\a.txt fails for lacking a drive
 			// letter.
-			var dntRegex = new Regex(@"^[a-zA-Z]:");
+			var driveLetterRegex = new Regex(@"^[a-zA-Z]:");
 			//30 is the maxlength of mapped directory name on client machine,
 			//the max offset is "/" + 3d5f4098 = 9
 			//final loc on client machine "\\tsclient\C\2+MappedDirName\fileName" < 250
-			if (dntRegex.IsMatch(fileInfo.FullName) && fileInfo.FullName.Length <= 250)
+			if (driveLetterRegex.IsMatch(fileInfo.FullName) && fileInfo.FullName.Length <= 250)
 			{
 				return true;
 			}

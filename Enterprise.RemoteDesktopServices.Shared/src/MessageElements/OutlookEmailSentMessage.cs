@@ -25,13 +25,13 @@ namespace Enterprise.RemoteDesktopServices.MessageElements
 			mailItem.PropertyChange += OnMailItem_Send;
 		}
 
-		void OnMailItem_Send(string mailSentMessage)
+		void OnMailItem_Send(string propertyName)
 		{
 			if (mailItem != null
-				&& mailSentMessage == "ReceivedTime")
+				&& propertyName == "ReceivedTime")
 			{
 				var outlookEmailMessageForSave = new OutlookEmailMessageForSave(header, mailItem.Subject, ConvertToByte(mailItem));
-				channel.Send(RDS.MessageChannel.Serialize("SVSE", outlookEmailMessageForSave));
+				channel.Send(RDS.MessageChannel.Serialize(RDS.EnterpriseChannelMessageTypes.SaveSentEmail, outlookEmailMessageForSave));
 			}
 		}
 
