@@ -12,7 +12,7 @@ namespace Enterprise.RemoteDesktopServices.Client
 			{
 				return File.Exists(message);
 			}
-			catch (Exception exception1) when (!exception1.IsCriticalException())
+			catch (Exception exception) when (!exception.IsCriticalException())
 			{
 				return false;
 			}

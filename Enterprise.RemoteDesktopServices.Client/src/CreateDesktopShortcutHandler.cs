@@ -13,22 +13,22 @@ namespace Enterprise.RemoteDesktopServices.Client
 			try
 			{
 				string safeFilename = PathValidation.GetSafeFilename(message.caption, '_');
-				string str = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), safeFilename);
-				string str1 = str;
-				int num = 2;
-				while (File.Exists(str1 + ".url"))
+				string shortcutBasePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), safeFilename);
+				string shortcutPath = shortcutBasePath;
+				int copyNumber = 2;
+				while (File.Exists(shortcutPath + ".url"))
 				{
-					str1 = string.Concat(str, " (", num, ")");
-					num++;
+					shortcutPath = string.Concat(shortcutBasePath, " (", copyNumber, ")");
+					copyNumber++;
 				}
-				str1 = string.Concat(str1, ".url");
-				string str2 = string.Concat("IconFile=", Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "ApplicationIcon.ico"));
-				string str3 = string.Concat(new string[] { "[InternetShortcut]\r\nURL=", message.url, "\r\nIconIndex=0\r\n", str2, "\r\n" });
-				File.WriteAllText(str1, str3);
+				shortcutPath = string.Concat(shortcutPath, ".url");
+				string iconFileLine = string.Concat("IconFile=", Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "ApplicationIcon.ico"));
+				string contents = string.Concat(new string[] { "[InternetShortcut]\r\nURL=", message.url, "\r\nIconIndex=0\r\n", iconFileLine, "\r\n" });
+				File.WriteAllText(shortcutPath, contents);
 			}
-			catch (IOException message1)
+			catch (IOException ioException)
 			{
-				UserNotification.ShowError(message1.Message, Array.Empty<object>());
+				UserNotification.ShowError(ioException.Message, Array.Empty<object>());
 			}
 			catch (UnauthorizedAccessException unauthorizedAccessException)
 			{

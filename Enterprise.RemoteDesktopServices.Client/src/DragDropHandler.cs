@@ -21,14 +21,14 @@ namespace Enterprise.RemoteDesktopServices.Client
 			}
 			lock (DragDropHandler.SynchronizeObj)
 			{
-				System.IntPtr intPtr = this.ReAssignNativeWindowHandle(messages, channel as MessageChannel);
-				if (intPtr == System.IntPtr.Zero)
+				System.IntPtr windowHandle = this.ReAssignNativeWindowHandle(messages, channel as MessageChannel);
+				if (windowHandle == System.IntPtr.Zero)
 				{
 					UserNotification.ShowError("Cannot drag from current window. It might be busy. Please try again later.", Array.Empty<object>());
 				}
 				else
 				{
-					UnsafeNativeMethods.PostMessage(intPtr, 1025, System.IntPtr.Zero, System.IntPtr.Zero);
+					UnsafeNativeMethods.PostMessage(windowHandle, 1025, System.IntPtr.Zero, System.IntPtr.Zero);
 					hookedNativeWindow.DragDropCompleted.WaitOne();
 					if (hookedNativeWindow.DataObject.FileDropTargetDoesNotSupportIAsyncOperation)
 					{
@@ -48,7 +48,7 @@ namespace Enterprise.RemoteDesktopServices.Client
 
 		public void Dispose()
 		{
-			((System.IDisposable)hookedNativeWindow).Dispose();
+			hookedNativeWindow.Dispose();
 		}
 	}
 }

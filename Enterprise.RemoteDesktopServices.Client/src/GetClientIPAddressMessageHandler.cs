@@ -10,11 +10,11 @@ namespace Enterprise.RemoteDesktopServices.Client
 		protected override GetClientIPAddressResultMessage DoHandle(IEnterpriseChannel channel,
 			GetClientIPAddressMessage message)
 		{
-			string[] strArrays = WCAClient.Execute(message.domain, $"GetClientIp {QuoteArgument($"{message.timestamp}")} {QuoteArgument($"{message.token}")}").Split(new char[] { '\t' });
+			string[] replyFields = WCAClient.Execute(message.domain, $"GetClientIp {QuoteArgument($"{message.timestamp}")} {QuoteArgument($"{message.token}")}").Split(new char[] { '\t' });
 			return new GetClientIPAddressResultMessage()
 			{
-				clientIPAddress = strArrays[0],
-				signature = Convert.FromBase64String(strArrays[1])
+				clientIPAddress = replyFields[0],
+				signature = Convert.FromBase64String(replyFields[1])
 			};
 		}
 

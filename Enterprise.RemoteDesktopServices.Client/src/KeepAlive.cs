@@ -19,34 +19,34 @@ namespace Enterprise.RemoteDesktopServices.Client
 		{
 			lock (KeepAlive.lockObj)
 			{
-				HashSet<IntPtr> intPtrs = KeepAlive.WindowHandlesForPid(KeepAlive.currentPid);
-				foreach (IntPtr intPtr in intPtrs.Where<IntPtr>(new Func<IntPtr, bool>(KeepAlive.wiggleTargets.Contains)))
+				HashSet<IntPtr> windowHandles = KeepAlive.WindowHandlesForPid(KeepAlive.currentPid);
+				foreach (IntPtr hWnd in windowHandles.Where(KeepAlive.wiggleTargets.Contains))
 				{
-					KeepAlive.SendWiggle(intPtr);
+					KeepAlive.SendWiggle(hWnd);
 				}
-				foreach (IntPtr intPtr1 in (
+				foreach (IntPtr staleHandle in (
 					from i in KeepAlive.wiggleTargets
-					where !intPtrs.Contains(i)
+					where !windowHandles.Contains(i)
 					select i).ToList<IntPtr>())
 				{
-					KeepAlive.wiggleTargets.Remove(intPtr1);
+					KeepAlive.wiggleTargets.Remove(staleHandle);
 				}
 			}
 		}
 
 		private static HashSet<IntPtr> WindowHandlesForPid(IntPtr pid)
 		{
-			HashSet<IntPtr> intPtrs = new HashSet<IntPtr>();
+			HashSet<IntPtr> windowHandles = new HashSet<IntPtr>();
 			UnsafeNativeMethods.EnumWindows((IntPtr hWnd, IntPtr lparam) => {
-				IntPtr intPtr;
-				UnsafeNativeMethods.GetWindowThreadProcessId(hWnd, out intPtr);
-				if (intPtr != IntPtr.Zero && intPtr == pid)
+				IntPtr processId;
+				UnsafeNativeMethods.GetWindowThreadProcessId(hWnd, out processId);
+				if (processId != IntPtr.Zero && processId == pid)
 				{
-					intPtrs.Add(hWnd);
+					windowHandles.Add(hWnd);
 				}
 				return true;
 			}, IntPtr.Zero);
-			return intPtrs;
+			return windowHandles;
 		}
 
 		public static void AddWindowHandle(IntPtr hWnd)
@@ -67,23 +67,23 @@ namespace Enterprise.RemoteDesktopServices.Client
 
 		private static void SendWiggle(IntPtr hWnd)
 		{
-			RECT rECT;
-			if (!UnsafeNativeMethods.GetWindowRect(hWnd, out rECT))
+			RECT rect;
+			if (!UnsafeNativeMethods.GetWindowRect(hWnd, out rect))
 			{
 				return;
 			}
-			int num = checked(NativeMethods.Util.PackedSignedLParam(10 + rECT.Left, 10 + rECT.Top));
-			if (NativeMethods.SendMessage(hWnd, 132, 0, num) != 1)
+			int hitTestPoint = checked(NativeMethods.Util.PackedSignedLParam(10 + rect.Left, 10 + rect.Top));
+			if (NativeMethods.SendMessage(hWnd, 132, 0, hitTestPoint) != 1)
 			{
 				return;
 			}
-			int num1 = NativeMethods.Util.PackedSignedLParam(1, 512);
-			if (NativeMethods.SendMessage(hWnd, 32, (int)hWnd, num1) != 1)
+			int setCursorLParam = NativeMethods.Util.PackedSignedLParam(1, 512);
+			if (NativeMethods.SendMessage(hWnd, 32, (int)hWnd, setCursorLParam) != 1)
 			{
 				return;
 			}
-			int num2 = NativeMethods.Util.PackedSignedLParam(10, 10);
-			UnsafeNativeMethods.PostMessage(hWnd, 512, IntPtr.Zero, new IntPtr(num2));
+			int mousePoint = NativeMethods.Util.PackedSignedLParam(10, 10);
+			UnsafeNativeMethods.PostMessage(hWnd, 512, IntPtr.Zero, new IntPtr(mousePoint));
 		}
 	}
 }

@@ -33,7 +33,7 @@ namespace Enterprise.RemoteDesktopServices.Client
 					File.AppendAllText(Path.Combine(LogsFolderPath, $"{GetCurrentProcessId()}.txt"), $"{DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture)}\t\t{message}\r\n");
 				}
 			}
-			catch (IOException iOException)
+			catch (IOException)
 			{
 			}
 		}
@@ -47,7 +47,7 @@ namespace Enterprise.RemoteDesktopServices.Client
 					File.AppendAllText(Path.Combine(ErrorsFolderPath, $"{GetCurrentProcessId()} - {DateTime.UtcNow.Ticks}.txt"), $"{DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture)}\t\t{message}{(ex != null ? ex.ToString() : null)}");
 				}
 			}
-			catch (IOException iOException)
+			catch (IOException)
 			{
 			}
 		}
@@ -65,14 +65,14 @@ namespace Enterprise.RemoteDesktopServices.Client
 				return;
 			}
 			string[] files = Directory.GetFiles(directoryPath, "*.txt");
-			for (int i = 0; i < (int)files.Length; i++)
+			for (int i = 0; i < files.Length; i++)
 			{
-				string str = files[i];
+				string file = files[i];
 				try
 				{
-					if (DateTime.UtcNow - File.GetLastWriteTimeUtc(str) > retentionPeriod)
+					if (DateTime.UtcNow - File.GetLastWriteTimeUtc(file) > retentionPeriod)
 					{
-						File.Delete(str);
+						File.Delete(file);
 					}
 				}
 				catch (Exception exception)
