@@ -77,7 +77,7 @@ namespace Enterprise.RemoteDesktopServices.Client
 
         protected virtual OIDCLogin GetOIDCLogin(string redirectUri)
         {
-            var oidcLogin = new OIDCLogin(
+            return new OIDCLogin(
                 redirectUri,
                 OIDCLoginShared.RefreshTokenSubPath,
                 new OIDCWebLauncher(startUrl =>
@@ -85,8 +85,6 @@ namespace Enterprise.RemoteDesktopServices.Client
                     new WebUrlHandler().Handle(startUrl);
                 }),
                 new Logger());
-
-            return oidcLogin;
         }
 
         private static void ConfigureTLS()

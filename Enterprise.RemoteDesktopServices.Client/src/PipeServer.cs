@@ -23,11 +23,10 @@ namespace Enterprise.RemoteDesktopServices.Client
             while (true)
             {
                 await maxPipes.WaitAsync();
-                NamedPipeServerStream pipeServer = null;
                 // Prefixing the session id keeps different sessions from sharing one pipe name.
                 // MaxAllowedServerInstances lets several instances coexist, so the semaphore is
                 // what actually limits them.
-                pipeServer = new NamedPipeServerStream($"{Process.GetCurrentProcess().SessionId}\\{pipeServerName}", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, pipeSecurity);
+                var pipeServer = new NamedPipeServerStream($"{Process.GetCurrentProcess().SessionId}\\{pipeServerName}", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, pipeSecurity);
                 try
                 {
 

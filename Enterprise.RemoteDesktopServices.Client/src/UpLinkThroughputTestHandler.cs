@@ -4,9 +4,7 @@ namespace Enterprise.RemoteDesktopServices.Client
     {
         protected override byte[] DoHandle(IEnterpriseChannel channel, int message)
         {
-            var data = new byte[checked(message * 1024)]; // space allocated for meassage * 1024
-
-            return data;
+            return new byte[checked(message * 1024)]; // space allocated for meassage * 1024
         }
     }
 }

@@ -19,9 +19,7 @@ namespace Enterprise.RemoteDesktopServices.Client
 
                 List<TcpConnectionInfo> activeTcpConnections = NetworkUtils.GetActiveTcpConnectionsWithProcessIds();
                 var activeConnectionsForCurrentProcess = activeTcpConnections.FindAll(c => c.ProcessId == currentProcessId);
-                var addressOfInterest = activeConnectionsForCurrentProcess.Count == 0 ? string.Empty : activeConnectionsForCurrentProcess[0].LocalAddress.ToString();
-
-                return addressOfInterest;
+                return activeConnectionsForCurrentProcess.Count == 0 ? string.Empty : activeConnectionsForCurrentProcess[0].LocalAddress.ToString();
             }
             catch (Exception)
             {

@@ -77,8 +77,7 @@ namespace Enterprise.RemoteDesktopServices.Client
                     allChannels.CopyTo(currentChannels);
                 }
 
-                MessageChannel[] retVal = currentChannels;
-                return retVal;
+                return currentChannels;
             }
         }
 
