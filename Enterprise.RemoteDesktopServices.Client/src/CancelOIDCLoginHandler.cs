@@ -8,7 +8,7 @@ namespace Enterprise.RemoteDesktopServices.Client
 		[SuppressMessage("Style", "IDE0078:Use pattern matching", Justification = "Enterprise Client does not support C# 9.0 language version")]
 		protected override void Handle(IEnterpriseChannel channel, string requestId)
 		{
-			if (Guid.TryParse(requestId, out var data) && ((MessageChannel)channel).TryGetCancellationTokenSource(data, out var cancellationTokenSource))
+			if (Guid.TryParse(requestId, out var requestGuid) && ((MessageChannel)channel).TryGetCancellationTokenSource(requestGuid, out var cancellationTokenSource))
 			{
 				cancellationTokenSource.Cancel();
 			}

@@ -38,7 +38,7 @@ namespace Enterprise.RemoteDesktopServices.Client
 
                         mailItem.Subject = subject;
 
-                        var channelAfterConstructor = new OutlookEmailSentMessage(channel, manualLaunchGuid,
+                        var sentMessage = new OutlookEmailSentMessage(channel, manualLaunchGuid,
                             mailItem);
                         mailItem.Display(false);
                     }

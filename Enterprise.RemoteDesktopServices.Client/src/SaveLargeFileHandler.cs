@@ -24,8 +24,8 @@ namespace Enterprise.RemoteDesktopServices.Client
                         };
 
                     case SaveLargeFileMessageCommand.Data:
-                        string tempFilePath;
-                        if (!FilePathMemory.Instance.TryGetFilePath(message.FileId, out tempFilePath))
+                        string filePath;
+                        if (!FilePathMemory.Instance.TryGetFilePath(message.FileId, out filePath))
                         {
                             return new SaveLargeFileResponseMessage
                             {
@@ -43,7 +43,7 @@ namespace Enterprise.RemoteDesktopServices.Client
                             };
                         }
 
-                        FileJoiner.Append(tempFilePath, message.Data);
+                        FileJoiner.Append(filePath, message.Data);
 
                         return new SaveLargeFileResponseMessage
                         {

@@ -104,7 +104,7 @@ namespace Enterprise.RemoteDesktopServices.Client
         /// Thread ids that already have the shell hook, so a thread that owns several session
         /// windows is hooked only once.
         /// </summary>
-        static readonly HashSet<int> hookedTreads = new HashSet<int>();
+        static readonly HashSet<int> hookedThreads = new HashSet<int>();
 
         /// <summary>
         /// Finds the next top-level window of ClassName after handle, sets it up, then recurses
@@ -124,13 +124,13 @@ namespace Enterprise.RemoteDesktopServices.Client
             // makes an id above int.MaxValue throw OverflowException instead of becoming a
             // negative thread id.
             int tid = checked((int)GetWindowThreadProcessId(handle, IntPtr.Zero));
-            if (!hookedTreads.Contains(tid))
+            if (!hookedThreads.Contains(tid))
             {
                 // A hook with no module handle and a given thread id is thread-specific: it
                 // receives shell events only from that thread.
                 ShellHook.SetWindowsHookEx(WH_SHELL, ShellProcDelegate, IntPtr.Zero, tid);
                 UserNotification.WriteLog(nameof(ShellHook), $"Thread Hooked: {tid}");
-                hookedTreads.Add(tid);
+                hookedThreads.Add(tid);
             }
 
             if (!IsCitrix)
@@ -314,7 +314,7 @@ namespace Enterprise.RemoteDesktopServices.Client
             // Clears both collections so a test can start over; installed hooks and drag-drop
             // registrations are not undone here.
             hookedDropTargets.Clear();
-            hookedTreads.Clear();
+            hookedThreads.Clear();
         }
     }
 }

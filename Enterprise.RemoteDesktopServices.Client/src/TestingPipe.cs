@@ -172,8 +172,8 @@ namespace Enterprise.RemoteDesktopServices.Client
             // The XML is preceded by 16 bytes from a new Guid, and the stream handed to the "OIDC"
             // handler starts at those bytes. The STSM path writes no such prefix.
             xmlStream.Write(Guid.NewGuid().ToByteArray(), 0, 16); // padding due to bad design
-            var x = new XmlSerializer(typeof(OIDCLoginRequestMessage));
-            x.Serialize(xmlStream, oidcMessage);
+            var serializer = new XmlSerializer(typeof(OIDCLoginRequestMessage));
+            serializer.Serialize(xmlStream, oidcMessage);
             // The stream is rewound so HandleMessage reads from its first byte.
             xmlStream.Position = 0;
             MessageHandlers.HandleMessage(channel, "OIDC", xmlStream);
@@ -183,8 +183,8 @@ namespace Enterprise.RemoteDesktopServices.Client
         {
             var systemToSystemTrustMessage = JsonConvert.DeserializeObject<SystemToSystemTrustMessage>(jsonText);
             var xmlStream = new MemoryStream();
-            var x = new XmlSerializer(typeof(SystemToSystemTrustMessage));
-            x.Serialize(xmlStream, systemToSystemTrustMessage);
+            var serializer = new XmlSerializer(typeof(SystemToSystemTrustMessage));
+            serializer.Serialize(xmlStream, systemToSystemTrustMessage);
             xmlStream.Position = 0;
             MessageHandlers.HandleMessage(channel, "STSM", xmlStream);
         }
@@ -212,11 +212,11 @@ namespace Enterprise.RemoteDesktopServices.Client
             xmlStream.Position = 20;
             try
             {
-                var x = new XmlSerializer(typeof(TMessageType));
+                var serializer = new XmlSerializer(typeof(TMessageType));
                 // The expected reply type is tried first. If that fails the data is read as an
                 // RDPRemoteException, and if that also fails the deserialization error itself is
                 // sent.
-                var message = (TMessageType)x.Deserialize(xmlStream);
+                var message = (TMessageType)serializer.Deserialize(xmlStream);
                 messageSender(JsonConvert.SerializeObject(message));
             }
             catch (Exception)

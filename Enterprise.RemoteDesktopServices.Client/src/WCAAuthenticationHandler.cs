@@ -10,9 +10,9 @@ namespace Enterprise.RemoteDesktopServices.Client
 
         protected override void Handle(IEnterpriseChannel channel, WCAAuthenticationMessage message)
         {
-            using (var machineKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32))
+            using (var userKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32))
             {
-                using (var key = machineKey.CreateSubKey(RegistryName))
+                using (var key = userKey.CreateSubKey(RegistryName))
                 {
                     if (key != null && !IsNullOrEmpty(message.authenticationType.ToString()))
                     {
@@ -25,9 +25,9 @@ namespace Enterprise.RemoteDesktopServices.Client
 
         protected void SetRegistryValue(object state)
         {
-            using (var machineKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32))
+            using (var userKey = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32))
             {
-                using (var key = machineKey.CreateSubKey(RegistryName, true))
+                using (var key = userKey.CreateSubKey(RegistryName, true))
                 {
                     if (state is string[] strings && strings.Length == 2 && key != null)
                     {
