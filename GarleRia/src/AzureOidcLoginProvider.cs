@@ -71,10 +71,10 @@ namespace TalreVan.GarleRia
             try
             {
                 var args = SystemFunctions.Instance.GetCommandLineArgs();
-                var dh = args.FirstOrDefault(arg => arg.StartsWith("-domainhint:", StringComparison.InvariantCultureIgnoreCase));
-                if (!string.IsNullOrEmpty(dh))
+                var domainHintArgument = args.FirstOrDefault(arg => arg.StartsWith("-domainhint:", StringComparison.InvariantCultureIgnoreCase));
+                if (!string.IsNullOrEmpty(domainHintArgument))
                 {
-                    return dh.Split(':')[1].Trim();
+                    return domainHintArgument.Split(':')[1].Trim();
                 }
             }
             catch (Exception ex)

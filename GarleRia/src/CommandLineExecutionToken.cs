@@ -248,7 +248,7 @@ namespace TalreVan.GarleRia
 
             if (mainVm.AccessInfo != null)
             {
-                PrintAppliactions(mainVm.AccessInfo);
+                PrintApplications(mainVm.AccessInfo);
             }
             else
             {
@@ -257,7 +257,7 @@ namespace TalreVan.GarleRia
             }
         }
 
-        private static void PrintAppliactions(TorlaToAccessInfo info)
+        private static void PrintApplications(TorlaToAccessInfo info)
         {
             Console.WriteLine("LOGIN SUCCESS " + info.AuthenticatedUserFullName);
 

@@ -121,16 +121,16 @@ namespace TalreVan.GarleRia
                     int? rdgClientTransport = RegistryUtils.GetRDGClientTransport();
                     string rdgClientTransportKeyValue = rdgClientTransport?.ToString(CultureInfo.InvariantCulture) ?? "Key not set";
                     TraceRoute traceRoute = ConnectionInfo.Instance.GetTraceRoute(rdpFile.GatewayHostname);
-                    UserInfo c = UserInfoLogger.LogUserInfo(rdpFile.Username, ip);
+                    UserInfo userInfo = UserInfoLogger.LogUserInfo(rdpFile.Username, ip);
 
                     LogUserInfoPayload logUserInfoPayload = new LogUserInfoPayload
                     {
-                        UserName = c.UserName,
-                        WindowsUserName = c.WindowsUserName,
-                        ClientHostName = c.ClientHostName,
-                        ActiveDirectoryDomain = c.ActiveDirectoryDomain,
-                        PublicIPAddress = c.PublicIPAddress,
-                        MACAddress = c.MACAddress,
+                        UserName = userInfo.UserName,
+                        WindowsUserName = userInfo.WindowsUserName,
+                        ClientHostName = userInfo.ClientHostName,
+                        ActiveDirectoryDomain = userInfo.ActiveDirectoryDomain,
+                        PublicIPAddress = userInfo.PublicIPAddress,
+                        MACAddress = userInfo.MACAddress,
                         TraceRouteHostname = traceRoute.Hostname,
                         TraceRouteHops = traceRoute.Hops,
                         TraceRouteRTT = traceRoute.RTT,
