@@ -9,8 +9,6 @@ using TalreVan.GarleRia.Properties;
 
 namespace TalreVan.GarleRia
 {
-    using FileEncryptAlias = TalreVan.GarleRia.FileEncrypt;
-
     public class ApplicationItemViewModel : ApplicationItemBaseViewModel
     {
         private readonly ITorlaToTokenBasedAccessProvider accessProvider;
@@ -34,7 +32,7 @@ namespace TalreVan.GarleRia
         {
             return rdpApplicationRunCommand ?? (rdpApplicationRunCommand =
                 GarleRiaFactory.Instance.GetRdpApplicationRunCommand(accessProvider,
-                    new FileEncryptAlias(),
+                    new FileEncrypt(),
                     Application,
                     wcaVersion));
         }

@@ -719,10 +719,9 @@ namespace TalreVan.GarleRia
         {
             try
             {
-                bool migrationRequired = !Settings.Default.IsPerMachineInstall
+                return !Settings.Default.IsPerMachineInstall
                     && Settings.Default.WcaPerUserInstallFeatureEnabled
                     && (IsMigratorMigrationRequired() || IsCurrentCcacPerMachineOnly());
-                return migrationRequired;
             }
             catch
             {

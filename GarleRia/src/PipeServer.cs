@@ -30,7 +30,7 @@ internal class PipeServer
                 using (var server = NamedPipeServerStreamAcl.Create(
                     serverName,
                     PipeDirection.Out,
-                    -1,
+                    NamedPipeServerStream.MaxAllowedServerInstances,
                     PipeTransmissionMode.Byte,
                     PipeOptions.Asynchronous,
                     0,

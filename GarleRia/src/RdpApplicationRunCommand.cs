@@ -78,7 +78,7 @@ namespace TalreVan.GarleRia
             RDPFile rdpFile = new RDPFile(rdpFileContents);
 
             JwtSecurityToken tokenData = new JwtSecurityTokenHandler().ReadJwtToken(rdpFile.AccessToken);
-            string password = tokenData.RawSignature.Length > 32 ? tokenData.RawSignature.Substring(0, 32) : tokenData.RawSignature;
+            string password = tokenData.RawSignature.Length > TalreVanConstants.ActiveDirectoryUserPasswordMaximumLength ? tokenData.RawSignature.Substring(0, TalreVanConstants.ActiveDirectoryUserPasswordMaximumLength) : tokenData.RawSignature;
             bool isMstscUsed = rdpFile.DisableConnectionSharing;
 
             if (isMstscUsed == false)
