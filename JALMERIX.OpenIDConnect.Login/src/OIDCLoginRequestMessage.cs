@@ -234,7 +234,7 @@ namespace JALMERIX.OpenIDConnect.Login
             string[] scopes,
             LoginPrompt prompt,
             OIDCServer serverType,
-            string succeessfulMessage,
+            string successfulMessage,
             string failedMessage,
             int timeoutSeconds,
             string domainHint,
@@ -246,7 +246,7 @@ namespace JALMERIX.OpenIDConnect.Login
             Scopes = scopes;
             Prompt = prompt;
             ServerType = serverType;
-            SuccessfulResponseString = string.IsNullOrEmpty(succeessfulMessage) ? string.Empty : string.Format(CultureInfo.InvariantCulture, OIDCLoginRequestMessage.SuccessMessageHTML, succeessfulMessage);
+            SuccessfulResponseString = string.IsNullOrEmpty(successfulMessage) ? string.Empty : string.Format(CultureInfo.InvariantCulture, OIDCLoginRequestMessage.SuccessMessageHTML, successfulMessage);
             FailedResponseString = string.IsNullOrEmpty(failedMessage) ? string.Empty : string.Format(CultureInfo.InvariantCulture, OIDCLoginRequestMessage.FailedMessageHTML, failedMessage);
             TimeoutSeconds = timeoutSeconds;
             DomainHint = domainHint;
