@@ -90,11 +90,11 @@ namespace Enterprise.URLHandler
 		{
 			// Grants read-write to LocalSystem and full control to the current user; no other rule
 			// is added.
-			var ps = new PipeSecurity();
-			var pr1 = new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow);
-			ps.AddAccessRule(pr1);
-			var pr2 = new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow);
-			ps.AddAccessRule(pr2);
+			var pipeSecurity = new PipeSecurity();
+			var systemRule = new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow);
+			pipeSecurity.AddAccessRule(systemRule);
+			var userRule = new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow);
+			pipeSecurity.AddAccessRule(userRule);
 
 			// One server instance in message mode, so each client write arrives as one message
 			// whose end IsMessageComplete reports.
@@ -105,7 +105,7 @@ namespace Enterprise.URLHandler
 				options: PipeOptions.Asynchronous,
 				inBufferSize: 0,
 				outBufferSize: 0,
-				pipeSecurity: ps))
+				pipeSecurity: pipeSecurity))
 			{
 				serviceStartEventHandler?.Invoke();
 
