@@ -99,10 +99,9 @@ namespace Enterprise.URLHandler
         {
             // There is a known issue with certain browser/RDP client combinations where Windows will launch the shortcut/hyperlink three times - this section prevents launching of the forms if we think we've been called from that third time.
             // See for example WT-21771.
-            const string suffix = BadSuffixFromMsOffice;
-            if (url.EndsWith(suffix, StringComparison.InvariantCultureIgnoreCase))
+            if (url.EndsWith(BadSuffixFromMsOffice, StringComparison.InvariantCultureIgnoreCase))
             {
-                return url.Substring(0, url.Length - suffix.Length);
+                return url.Substring(0, url.Length - BadSuffixFromMsOffice.Length);
             }
             return url;
         }
@@ -224,7 +223,7 @@ namespace Enterprise.URLHandler
                     FindLicenceKeyByDomainAndInstance(domainName, instance, licenceKey =>
                     {
                         licenceKeyFound = true;
-                        if (licenceKey.GetValue("ApplicationType") as string == "CWWEB")
+                        if (licenceKey.GetValue("ApplicationType") as string == ApplicationType.TalmeRoWeb)
                         {
                             StartWCAClient(domainName, "run WINZOR CW " + QuoteArgument(instance));
                         }
@@ -251,10 +250,10 @@ namespace Enterprise.URLHandler
                             throw GetEnterpriseNotRunningException();
                         }
 
-                        if (subKey.GetValue("ApplicationType") as string == "CWWEB")
+                        if (subKey.GetValue("ApplicationType") as string == ApplicationType.TalmeRoWeb)
                         {
                             var launchURL = subKey.GetValue("Launch-URL") as string;
-                            var launchProtocol = subKey.GetValue("Domain") as string == "sand.jalmerix.zone" ? "talmeroclientsand" : "talmeroclient";
+                            var launchProtocol = subKey.GetValue("Domain") as string == "sand.jalmerix.zone" ? LaunchProtocol.TalmeRoClientSand : LaunchProtocol.TalmeRoClient;
                             StartTalmeRoBlazorStart(launchProtocol, launchURL);
                             return WaitForServiceAndExecute(url);
                         }
@@ -438,7 +437,7 @@ namespace Enterprise.URLHandler
         [SuppressMessage("Microsoft.Reliability", "CA2000:DisposeObjectsBeforeLosingScope", Justification = "The started process is not owned by this class.")]
         private void StartEdiLoadCore(string ediLoadLocation, string url, string branchCode)
         {
-            var filePath = Path.Combine(ediLoadLocation, "ediEnterprise.rdp");
+            var filePath = Path.Combine(ediLoadLocation, URLHandlerServiceRegistration.RDPFileName);
             if (File.Exists(filePath))
             {
                 //this starts the process and still allows us to determine the session id so we can check this enterprise is owned by this user

@@ -72,10 +72,10 @@ namespace Enterprise.URLHandler
 
                     var buffer = new byte[1024];
                     var length = pipeStream.Read(buffer, 0, buffer.Length);
-                    var text = Encoding.UTF8.GetString(buffer, 0, length);
-                    if (text.StartsWith("!"))
+                    var reply = Encoding.UTF8.GetString(buffer, 0, length);
+                    if (reply.StartsWith("!"))
                     {
-                        var parts = text.Split('\t');
+                        var parts = reply.Split('\t');
                         var exceptionType = parts[1];
                         switch (exceptionType)
                         {
@@ -94,7 +94,7 @@ namespace Enterprise.URLHandler
                         }
                     }
 
-                    return text;
+                    return reply;
                 }
             }
             catch (TimeoutException)
