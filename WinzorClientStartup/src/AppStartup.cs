@@ -36,10 +36,10 @@ namespace TalreVan.WinzorClientStartup
             bool createdNew;
             // Mutex name must unique across the system.
             mutex = new System.Threading.Mutex(true, "TalreVan.WinzorClientStartup", out createdNew);
-            var errorMessage = "TalmeRo - Web Version - Running instance";
+            var caption = "TalmeRo - Web Version - Running instance";
             if (!createdNew)
             {
-                MessageBox.Show("The TalmeRo Client cannot be launched at this time as another instance is currently being launched. Please try again later.", errorMessage, MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show("The TalmeRo Client cannot be launched at this time as another instance is currently being launched. Please try again later.", caption, MessageBoxButton.OK, MessageBoxImage.Warning);
                 Environment.Exit(0);
             }
 
@@ -85,22 +85,22 @@ namespace TalreVan.WinzorClientStartup
         public ViewModelBase LoadStartupDataContext()
         {
             ConfigNLog();
-            var taslListViewModel = new TaskListViewModel();
-            IWinzorClientLauncher launchTask = null;
-            Action<string?> reporter = (msg) => taslListViewModel.SetTaskStatus(TaskStatusState.InProgress, msg);
+            var taskListViewModel = new TaskListViewModel();
+            IWinzorClientLauncher launcher = null;
+            Action<string?> reporter = (msg) => taskListViewModel.SetTaskStatus(TaskStatusState.InProgress, msg);
             var httpClientFactory = serviceProvider.GetRequiredService<IHttpClientFactory>();
             if (options!.DebugSimulateProgress)
             {
                 //place holder for debug/develop only.
-                launchTask = new PlaceHolderLauncherForDeveloperTest(reporter);
+                launcher = new PlaceHolderLauncherForDeveloperTest(reporter);
             }
             else
             {
-                launchTask = new WinzorLauncherAdapter(options!, new DefaultSetupInformationRetriever(httpClientFactory, reporter), reporter);
+                launcher = new WinzorLauncherAdapter(options!, new DefaultSetupInformationRetriever(httpClientFactory, reporter), reporter);
             }
 
-            taslListViewModel.StartLauncher(launchTask);
-            return taslListViewModel;
+            taskListViewModel.StartLauncher(launcher);
+            return taskListViewModel;
         }
 
         private static void ConfigNLog()

@@ -22,11 +22,11 @@ namespace TalreVan.WinzorClientStartup
             {
                 DataContext = ((App)Application.Current).LoadStartupDataContext();
             };
-            MouseMove += MainWindow_MouseMove1;
+            MouseMove += MainWindow_MouseMove;
         }
 
         // allow move the form with mouse down 
-        private void MainWindow_MouseMove1(object sender, System.Windows.Input.MouseEventArgs e)
+        private void MainWindow_MouseMove(object sender, System.Windows.Input.MouseEventArgs e)
         {
             if (e.MouseDevice.LeftButton == System.Windows.Input.MouseButtonState.Pressed)
             {

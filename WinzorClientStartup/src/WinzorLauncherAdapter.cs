@@ -38,7 +38,6 @@ namespace TalreVan.WinzorClientStartup
         {
             try
             {
-                // Step 1: Get client info
                 Logger.Info("retrieve information ...");
                 setupInformation = await setupInformationRetriever.GetWinzorClientSetupInformationAsync(option.WinzorClientInfoUrl);
                 if (setupInformation is null)                    
