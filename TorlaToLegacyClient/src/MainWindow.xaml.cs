@@ -158,7 +158,7 @@ public partial class MainWindow : Window, IDialogProvider
         if (this.findWindow == null)
         {
             this.findWindow = new FindWindow();
-            this.findWindow.Closed += (s, e2) => this.findWindow = null;
+            this.findWindow.Closed += (s, e) => this.findWindow = null;
             this.findWindow.Owner = this; // Ensures the Find Window is always in front of the main window
         }
 

@@ -3,16 +3,13 @@ using System.Threading.Tasks;
 namespace TalreVan.BelraTorLegacy
 {
     using System;
-    using Common;
     using System.ComponentModel;
     using System.Linq;
     using Properties;
     using System.Diagnostics;
     using System.Reflection;
-    using TortaZa;
     using System.Windows;
     using TalreVan.Common;
-    using global::TalreVan.TortaZa;
     using Application = System.Windows.Application;
     using System.Reactive.Linq;
     using TalreVan.TortaZa;
@@ -797,8 +794,8 @@ namespace TalreVan.BelraTorLegacy
                 foreach (var app in ((TorlaToAccessInfo)accessInfo).Applications.Select(
                     (app) => new ApplicationItemViewModel(app, this)))
                 {
-                    ((CreateShortcutCommand)app.CreateDesktopShortcutCommand).Update();
-                    ((CreateShortcutCommand)app.CreateStartMenuShortcutCommand).Update();
+                    app.CreateDesktopShortcutCommand.Update();
+                    app.CreateStartMenuShortcutCommand.Update();
                 }
 
                 Settings.Default.LastShortcutCheck = DateTime.UtcNow.Ticks;

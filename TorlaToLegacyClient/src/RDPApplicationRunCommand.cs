@@ -71,9 +71,9 @@ namespace TalreVan.BelraTorLegacy
 
         public void Execute(object parameter)
         {
-            var rdpThumbprint = application.ApplicationId + "_thumbprint.txt";
+            var thumbprintFileName = application.ApplicationId + "_thumbprint.txt";
             var rdpFileName = application.ApplicationId + ".rdp";
-            var thumbprint = GetThumbprint(rdpThumbprint);
+            var thumbprint = GetThumbprint(thumbprintFileName);
             var rdpFileContents = FileCache.UseCache(Properties.Settings.Default.StartMenuGroup, "RDP", rdpFileName, () => accessProvider.GetRdpFile(application.ApplicationType, application.ApplicationId, userName, password.ConvertToUnsecureString(), null).GetAwaiter().GetResult(), FileCache.WriteStringToStream, FileCache.ReadStringFromStream);
             var rdpFile = new RDPFile(rdpFileContents);
             var disableConnectionSharing = rdpFile.DisableConnectionSharing;
@@ -206,7 +206,7 @@ namespace TalreVan.BelraTorLegacy
                     20, // seconds to wait before translucent title bar icons disappear
                     4); // seconds to wait after last session disconnects before releasing lock and ending the workspace
             }
-            catch (Microsoft.CSharp.RuntimeBinder.RuntimeBinderException _)
+            catch (Microsoft.CSharp.RuntimeBinder.RuntimeBinderException)
             {
                 // MsRdpWorkspace2 is only available with the 2019+ Remote Desktop Client, which
                 // supports port configuration and private IP connection. If this is null,
