@@ -98,7 +98,7 @@ namespace TalreVan.TortaZa
                 {
                     configCorruption |= HandleConfigError(ex, tempFile);
                 }
-                catch (Exception ex2)
+                catch (Exception handlingException)
                 {
                     // Logging failures shouldn't cause the app to crash. If we can't handle the error nicely,
                     // simply catch this error and we'll fall back to crash/exit
@@ -106,7 +106,7 @@ namespace TalreVan.TortaZa
                         "Error during config error handling"
                         + Environment.NewLine
                         + Environment.NewLine
-                        + ex2.ToString()
+                        + handlingException.ToString()
                         + Environment.NewLine
                         + Environment.NewLine;
                 }

@@ -13,17 +13,17 @@ public static class MoveLocalProfile
         {
             foreach (var directory in Directory.GetDirectories(path))
             {
-                var dirInfo = Path.GetFileName(directory);
+                var directoryName = Path.GetFileName(directory);
 
                 // Only relevant where SaaSApps has been launched
-                if (dirInfo.StartsWith("BelraTor", StringComparison.OrdinalIgnoreCase))
+                if (directoryName.StartsWith("BelraTor", StringComparison.OrdinalIgnoreCase))
                 {
                     var oldPath = Path.Combine(directory, "1.0.0.0", "user.config");
                     if (File.Exists(oldPath))
                     {
                         // Copy to new location
                         var newPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                            "LanleTix_Global", dirInfo, "1.0.1.0", "user.config");
+                            "LanleTix_Global", directoryName, "1.0.1.0", "user.config");
                         if (!File.Exists(newPath))
                         {
                             try

@@ -132,11 +132,11 @@ public static class RegistryUtils
 
     public static string? GetNTLMAuthenticationSetting()
     {
-        using var id = Registry.LocalMachine.OpenSubKey(LsaKeyPath);
-        if (id == null)
+        using var lsaKey = Registry.LocalMachine.OpenSubKey(LsaKeyPath);
+        if (lsaKey == null)
             return null;
         
-        if (id.GetValue(LmCompatibilityLevel) is int level)
+        if (lsaKey.GetValue(LmCompatibilityLevel) is int level)
             return level.ToString();
 
         return null;

@@ -10,22 +10,22 @@ namespace TalreVan.TortaZa
     {
         public static byte[] GetProtectedData(this SecureString self)
         {
-            byte[] numArray;
+            byte[] protectedData;
             NativeMethods.DATA_BLOB dataBlob = new NativeMethods.DATA_BLOB();
-            IntPtr intPtr = Marshal.SecureStringToBSTR(self);
+            IntPtr bstr = Marshal.SecureStringToBSTR(self);
             try
             {
-                NativeMethods.DATA_BLOB dataBlob1 = new NativeMethods.DATA_BLOB()
+                NativeMethods.DATA_BLOB inputBlob = new NativeMethods.DATA_BLOB()
                 {
-                    CbData = Marshal.ReadInt32(intPtr, -4),
-                    PbData = intPtr
+                    CbData = Marshal.ReadInt32(bstr, -4),
+                    PbData = bstr
                 };
-                if (!NativeMethods.CryptProtectData(ref dataBlob1, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, NativeMethods.CryptProtectFlags.CRYPTPROTECT_UI_FORBIDDEN, ref dataBlob))
+                if (!NativeMethods.CryptProtectData(ref inputBlob, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, NativeMethods.CryptProtectFlags.CRYPTPROTECT_UI_FORBIDDEN, ref dataBlob))
                 {
                     throw new CryptographicException(Marshal.GetLastWin32Error());
                 }
-                numArray = new byte[dataBlob.CbData];
-                Marshal.Copy(dataBlob.PbData, numArray, 0, numArray.Length);
+                protectedData = new byte[dataBlob.CbData];
+                Marshal.Copy(dataBlob.PbData, protectedData, 0, protectedData.Length);
             }
             finally
             {
@@ -34,14 +34,14 @@ namespace TalreVan.TortaZa
                     _ = NativeMethods.ZeroMemory(dataBlob.PbData, dataBlob.CbData);
                     _ = NativeMethods.LocalFree(dataBlob.PbData);
                 }
-                Marshal.ZeroFreeBSTR(intPtr);
+                Marshal.ZeroFreeBSTR(bstr);
             }
-            return numArray;
+            return protectedData;
         }
 
         public static void AppendProtectedData(this SecureString self, byte[] protectedData)
         {
-            GCHandle gCHandle = new GCHandle();
+            GCHandle pinnedHandle = new GCHandle();
             NativeMethods.DATA_BLOB dataBlob = new NativeMethods.DATA_BLOB();
             RuntimeHelpers.PrepareConstrainedRegions();
             if (protectedData == null)
@@ -54,13 +54,13 @@ namespace TalreVan.TortaZa
             }
             try
             {
-                gCHandle = GCHandle.Alloc(protectedData, GCHandleType.Pinned);
-                NativeMethods.DATA_BLOB dataBlob1 = new NativeMethods.DATA_BLOB()
+                pinnedHandle = GCHandle.Alloc(protectedData, GCHandleType.Pinned);
+                NativeMethods.DATA_BLOB inputBlob = new NativeMethods.DATA_BLOB()
                 {
                     CbData = protectedData.Length,
-                    PbData = gCHandle.AddrOfPinnedObject()
+                    PbData = pinnedHandle.AddrOfPinnedObject()
                 };
-                if (!NativeMethods.CryptUnprotectData(ref dataBlob1, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, NativeMethods.CryptProtectFlags.CRYPTPROTECT_UI_FORBIDDEN, ref dataBlob))
+                if (!NativeMethods.CryptUnprotectData(ref inputBlob, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, NativeMethods.CryptProtectFlags.CRYPTPROTECT_UI_FORBIDDEN, ref dataBlob))
                 {
                     throw new CryptographicException(Marshal.GetLastWin32Error());
                 }
@@ -71,7 +71,7 @@ namespace TalreVan.TortaZa
             }
             finally
             {
-                gCHandle.Free();
+                pinnedHandle.Free();
                 if (dataBlob.PbData != IntPtr.Zero)
                 {
                     _ = NativeMethods.ZeroMemory(dataBlob.PbData, dataBlob.CbData);

@@ -57,9 +57,9 @@ namespace TalreVan.TortaZa
         //-------------------------------------------------------------------
         private static string QuoteArgument(string value)
         {
-            var text = (value ?? string.Empty).Replace("\"", string.Empty);
-            var trailingBackslashes = text.Length - text.TrimEnd('\\').Length;
-            return "\"" + text + new string('\\', trailingBackslashes) + "\"";
+            var argument = (value ?? string.Empty).Replace("\"", string.Empty);
+            var trailingBackslashes = argument.Length - argument.TrimEnd('\\').Length;
+            return "\"" + argument + new string('\\', trailingBackslashes) + "\"";
         }
 
         //-------------------------------------------------------------------
