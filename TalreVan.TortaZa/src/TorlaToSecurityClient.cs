@@ -9,7 +9,7 @@ namespace TalreVan.TortaZa
     public class TorlaToSecurityClient : WebFailover<ITorlaToSecurityProvider>, ITorlaToSecurityProvider
     {
 
-        private const string TorlaToAccessProviderServiceName = "TorlaToSecurityProviderService.svc";
+        private const string TorlaToSecurityProviderServiceName = "TorlaToSecurityProviderService.svc";
 
         private readonly string baseUrls;
 
@@ -34,7 +34,7 @@ namespace TalreVan.TortaZa
 
         private static string GetServiceUrl(string baseUrl)
         {
-            return $"{new Uri(baseUrl).AbsoluteUri.TrimEnd('/')}/{TorlaToAccessProviderServiceName}";
+            return $"{new Uri(baseUrl).AbsoluteUri.TrimEnd('/')}/{TorlaToSecurityProviderServiceName}";
         }
 
         public override void SendCertificateErrorLog(string baseServiceUrl, string error, string subject, string issuer, string thumbprint)
