@@ -338,7 +338,7 @@ namespace TalreVan.TortaZa
 
             foreach (RegistryView view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
             {
-                using RegistryKey uninstallKey = RegistryKey.OpenBaseKey(hive, view).OpenSubKey(@"SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall");
+                using RegistryKey uninstallKey = RegistryKey.OpenBaseKey(hive, view).OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
                 if (uninstallKey == null)
                 {
                     continue;

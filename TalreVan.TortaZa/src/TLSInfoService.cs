@@ -55,7 +55,7 @@ namespace TalreVan.TortaZa
 
         private static string[] GetCiphersuites()
         {
-            using var key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\\CurrentControlSet\\Control\\Cryptography\\Configuration\\Local\\SSL\\00010002");
+            using var key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Cryptography\Configuration\Local\SSL\00010002");
             var suites = key?.GetValue("Functions") as string[];
             // A missing key, missing value or empty list all give an empty array, never null.
             if (suites == null || suites.Length == 0)
